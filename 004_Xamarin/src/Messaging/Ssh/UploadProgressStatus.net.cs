@@ -1,0 +1,28 @@
+using Renci.SshNet.Common;
+
+namespace Xamarin.Messaging.Ssh
+{
+    public class UploadProgressStatus
+    {
+        public UploadProgressStatus(ScpUploadEventArgs args)
+        {
+            Filename = args.Filename;
+            Size = args.Size;
+            Uploaded = args.Uploaded;
+            Progress = Size == 0 ? 100 : ((double)Uploaded / (double)Size) * 100;
+        }
+
+        public string Filename { get; set; }
+
+        public long Size { get; set; }
+
+        public long Uploaded { get; set; }
+
+        public double Progress { get; set; }
+
+        public bool IsCompleted
+        {
+            get { return Uploaded == Size; }
+        }
+    }
+}

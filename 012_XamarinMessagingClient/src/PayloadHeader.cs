@@ -1,0 +1,17 @@
+/*
+ * Header serialized ahead of each payload's content; a Guid.Empty correlation id marks a one-way
+ * message.
+ */
+using System;
+
+namespace Xamarin.Messaging.Client
+{
+    public class PayloadHeader
+    {
+        public Guid CorrelationId { get; set; }
+
+        public string SenderId { get; set; }
+
+        public string PayloadTypeName { get; set; }
+    }
+}

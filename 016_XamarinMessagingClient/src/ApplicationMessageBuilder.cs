@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Mqtt;
+using Xamarin.Messaging.Client.Serialization;
+using Xamarin.Messaging.Exceptions;
+
+namespace Xamarin.Messaging.Client
+{
+    public class ApplicationMessageBuilder : IApplicationMessageBuilder
+    {
+        private readonly IMessagingSerializer serializer;
+
+        private string topic;
+        private string senderId;
+        private Guid correlationId;
+        private object content;
+        private string payloadTypeName;
+
+        public ApplicationMessageBuilder(IMessagingSerializer serializer)
+        {
+            this.serializer = serializer;
+        }
+
+        public void BuildTopic(string topic)
+        {
+            this.topic = topic;
+        }
+
+        public void BuildSenderId(string senderId)
+        {
+            this.senderId = senderId;
+        }
+
+        public void BuildCorrelationId(Guid correlationId)
+        {
+            this.correlationId = correlationId;
+        }
+
+        public void BuildContent(object content)
+        {
+            this.content = content ?? new object();
+            this.payloadTypeName = this.content.GetType().FullName;
+        }
+
+        public MqttApplicationMessage GetMessage()
+        {
+            if (string.IsNullOrEmpty(topic))
+            {
+                throw new MessagingException(Properties.Resources.ApplicationMessageBuilder_TopicRequired);
+            }
+
+            if (string.IsNullOrEmpty(senderId))
+            {
+                throw new MessagingException(Properties.Resources.ApplicationMessageBuilder_SenderIdRequired);
+            }
+
+            var header = new PayloadHeader
+                {
+                    SenderId = senderId,
+                    CorrelationId = correlationId,
+                    PayloadTypeName = payloadTypeName
+                };
+
+            var serializedHeader = this.serializer.Serialize(header);
+            var serializedPayload = this.serializer.Serialize(content);
+
+            var serializedContent = new List<byte>();
+            serializedContent.AddRange(BitConverter.GetBytes(serializedHeader.Length));
+            serializedContent.AddRange(serializedHeader);
+            serializedContent.AddRange(BitConverter.GetBytes(serializedPayload.Length));
+            serializedContent.AddRange(serializedPayload);
+
+            return new MqttApplicationMessage(topic, serializedContent.ToArray());
+        }
+    }
+}

@@ -1,0 +1,9 @@
+/*
+ * Request a snapshot of the profiling run named by RunId.
+ */
+namespace Xamarin.Messaging.Profiler {
+	[Topic ("xp/{version}/take-snapshot")]
+	public class TakeSnapshotMessage {
+		public string RunId { get; set; }
+	}
+}

@@ -1,0 +1,27 @@
+/*
+ * Turns a process's Exited event into a task that completes with the exit code, or is canceled if
+ * the supplied token fires first.
+ */
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace JalteDor.Core.Framework
+{
+    public static class ProcessExtensions
+    {
+        public static Task<int> WaitForExitAsync(this Process process, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            var tcs = new TaskCompletionSource<int>();
+            // Exited is only raised when this is enabled.
+            process.EnableRaisingEvents = true;
+            process.Exited += (sender, args) => tcs.TrySetResult(process.ExitCode);
+            if(cancellationToken != default(CancellationToken))
+            {
+                cancellationToken.Register(() => { if(!tcs.Task.IsCompleted) tcs.SetCanceled(); });
+            }
+
+            return tcs.Task;
+        }
+    }
+}
