@@ -21,25 +21,29 @@ namespace Xamarin.Messaging.Client
             this.serializer = serializer;
         }
 
-        public void BuildTopic(string topic)
+        public IApplicationMessageBuilder BuildTopic(string topic)
         {
             this.topic = topic;
+            return this;
         }
 
-        public void BuildSenderId(string senderId)
+        public IApplicationMessageBuilder BuildSenderId(string senderId)
         {
             this.senderId = senderId;
+            return this;
         }
 
-        public void BuildCorrelationId(Guid correlationId)
+        public IApplicationMessageBuilder BuildCorrelationId(Guid correlationId)
         {
             this.correlationId = correlationId;
+            return this;
         }
 
-        public void BuildContent(object content)
+        public IApplicationMessageBuilder BuildContent(object content)
         {
             this.content = content ?? new object();
             this.payloadTypeName = this.content.GetType().FullName;
+            return this;
         }
 
         public MqttApplicationMessage GetMessage()

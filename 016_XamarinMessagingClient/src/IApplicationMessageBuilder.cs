@@ -12,25 +12,25 @@ namespace Xamarin.Messaging.Client
         ///     Build and set the topic on the message
         /// </summary>
         /// <param name="topic">Topic to set</param>
-        void BuildTopic(string topic);
+        IApplicationMessageBuilder BuildTopic(string topic);
         
         /// <summary>
         ///     Build and set the sender id on the message
         /// </summary>
         /// <param name="senderId">Sender id to set</param>
-        void BuildSenderId(string senderId);
+        IApplicationMessageBuilder BuildSenderId(string senderId);
 
         /// <summary>
         ///     Build and set the correlation id on the message
         /// </summary>
         /// <param name="correlationId">Correlation id for this message</param>
-        void BuildCorrelationId(Guid correlationId);
+        IApplicationMessageBuilder BuildCorrelationId(Guid correlationId);
 
         /// <summary>
         ///     Build and set the content on the message
         /// </summary>
         /// <param name="content">Content of the message</param>
-        void BuildContent(object content);
+        IApplicationMessageBuilder BuildContent(object content);
 
         /// <summary>
         ///     Get the resulting message

@@ -17,7 +17,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Messaging.Client.Properties;
 using Xamarin.Messaging.Client.Serialization;
-using Xamarin.Messaging.Common;
 
 namespace Xamarin.Messaging.Client
 {

@@ -41,6 +41,22 @@ namespace System
             return ex.GetType().IsSerializable && ex.HasSerializationConstructor() && (ex.InnerException == null || ex.InnerException.IsSerializable());
         }
 
+        /// <summary>
+        /// Releases the semaphore unless it is already at its maximum count, so a second signal is a no-op.
+        /// </summary>
+        public static bool TryRelease(this System.Threading.SemaphoreSlim semaphore)
+        {
+            try
+            {
+                semaphore.Release();
+                return true;
+            }
+            catch (System.Threading.SemaphoreFullException)
+            {
+                return false;
+            }
+        }
+
         public static bool HasSerializationConstructor(this Exception ex)
         {
             // Accepts any constructor, public or not, with any parameter of type SerializationInfo

@@ -71,7 +71,7 @@ namespace System.Diagnostics
 		{
 			if (process.IsRunning())
 			{
-				throw new Exception(Resources.ProcessExtensions_AlreadyRunning);
+				throw new Exception(Xamarin.Messaging.Properties.Resources.ProcessExtensions_AlreadyRunning);
 			}
 
 			if (startInfo.UseShellExecute)

@@ -11,6 +11,7 @@ namespace Xamarin.Messaging
         Stopping,
         Failed,
         Disconnected,
-        Unknown
+        Unknown,
+        Initialized
     }
 }

@@ -8,6 +8,8 @@ namespace Xamarin.Messaging
     {
         Low,
         Medium,
-        High
+        High,
+        Normal = Medium,
+        AtLeastOnce = Medium
     }
 }

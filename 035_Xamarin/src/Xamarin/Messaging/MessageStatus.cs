@@ -9,6 +9,8 @@ namespace Xamarin.Messaging
         Handling,
         Handled,
         Received,
-        Cancelled
+        Cancelled,
+        Sent,
+        Succeeded
     }
 }
