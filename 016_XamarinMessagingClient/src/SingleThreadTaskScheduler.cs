@@ -33,7 +33,7 @@ namespace Xamarin.Messaging.Client
 				IsBackground = true
 			};
 
-			thread.SetApartmentState(ApartmentState.STA);
+			thread.TrySetApartmentState(ApartmentState.STA);
 			thread.Start();
 		}
 

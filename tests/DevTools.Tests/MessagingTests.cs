@@ -1,0 +1,109 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Mqtt;
+using System.Net.Sockets;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using System.Threading.Tasks;
+using DevTools;
+using Xamarin.Messaging;
+using Xamarin.Messaging.Client;
+using Xamarin.Messaging.Exceptions;
+using Xunit;
+
+namespace DevTools.Tests
+{
+    // Every test runs against a real broker on a free loopback port.
+    public class MessagingTests : IAsyncLifetime
+    {
+        MqttServer broker;
+        int port;
+
+        public async Task InitializeAsync()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            broker = MqttServer.Create(new MqttConfiguration { Port = port });
+            await broker.StartAsync();
+        }
+
+        public async Task DisposeAsync()
+        {
+            await broker.StopAsync();
+            broker.Dispose();
+        }
+
+        [Fact]
+        public async Task Connect_then_a_second_connect_is_refused()
+        {
+            var connection = await Program.ConnectAsync("client1", port);
+            var client = await connection.ConnectAsync();
+            Assert.True(client.IsConnected);
+            await Assert.ThrowsAsync<MessagingException>(() => connection.ConnectAsync());
+            await connection.DisconnectAsync();
+            Assert.False(connection.IsConnected);
+        }
+
+        [Fact]
+        public async Task Connect_to_a_port_without_broker_fails()
+        {
+            var connection = await Program.ConnectAsync("client1", port + 1 == 65536 ? 1 : port + 1);
+            await Assert.ThrowsAnyAsync<Exception>(() => connection.ConnectAsync());
+        }
+
+        [Fact]
+        public async Task Published_message_reaches_subscriber()
+        {
+            var receiverConnection = await Program.ConnectAsync("receiver", port);
+            var receiver = await receiverConnection.ConnectAsync();
+            var messages = await receiver.Receiver.GetMessageReceiverAsync<AgentStatusMessage>();
+            var first = messages.Stream.Take(1).Timeout(TimeSpan.FromSeconds(10)).ToTask();
+
+            var senderConnection = await Program.ConnectAsync("sender", port);
+            var sender = await senderConnection.ConnectAsync();
+            sender.Send(new AgentStatusMessage { Agent = "a1", Status = AgentStatus.Running });
+
+            var received = await first;
+            Assert.Equal("a1", received.Agent);
+            Assert.Equal(AgentStatus.Running, received.Status);
+            await senderConnection.DisconnectAsync();
+            await receiverConnection.DisconnectAsync();
+        }
+
+        [Fact]
+        public async Task Agent_answers_requests_over_the_broker()
+        {
+            var agent = new ConsoleAgent { Port = port };
+            await agent.StartAsync();
+            Assert.True(agent.IsRunning);
+            var connection = await Program.ConnectAsync("asker", port);
+            var client = await connection.ConnectAsync();
+
+            var version = await client.PostAsync<GetAgentVersionMessage, AgentVersionResult>(new GetAgentVersionMessage { ClientId = agent.Client.Id });
+            Assert.Equal(agent.Version, version.Version);
+
+            var test = await client.PostAsync<TestMessage, TestResult>(new TestMessage(0, 4, 16) { ClientName = agent.Name });
+            Assert.Equal(16, test.Data.Length);
+
+            var ack = await client.PostAsync<PingMessage, AckMessage>(new PingMessage { ClientId = agent.Client.Id });
+            Assert.Equal(agent.Client.Id, ack.ClientId);
+
+            await connection.DisconnectAsync();
+            await agent.StopAsync();
+            Assert.False(agent.IsRunning);
+        }
+
+        [Fact]
+        public async Task Request_without_receiver_times_out()
+        {
+            var connection = await Program.ConnectAsync("lonely", port);
+            var client = await connection.ConnectAsync();
+            await Assert.ThrowsAnyAsync<Exception>(() =>
+                client.PostAsync<GetAgentVersionMessage, AgentVersionResult>(new GetAgentVersionMessage { ClientId = "nobody" }, timeoutSecs: 1));
+            await connection.DisconnectAsync();
+        }
+    }
+}
