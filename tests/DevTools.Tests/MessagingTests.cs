@@ -15,17 +15,23 @@ using Xunit;
 namespace DevTools.Tests
 {
     // Every test runs against a real broker on a free loopback port.
-    public class MessagingTests : IAsyncLifetime
+    public abstract class BrokerTests : IAsyncLifetime
     {
-        MqttServer broker;
-        int port;
+        protected MqttServer broker;
+        protected int port;
 
-        public async Task InitializeAsync()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var free = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            return free;
+        }
+
+        public async Task InitializeAsync()
+        {
+            port = FreePort();
             broker = MqttServer.Create(new MqttConfiguration { Port = port });
             await broker.StartAsync();
         }
@@ -35,7 +41,10 @@ namespace DevTools.Tests
             await broker.StopAsync();
             broker.Dispose();
         }
+    }
 
+    public class MessagingTests : BrokerTests
+    {
         [Fact]
         public async Task Connect_then_a_second_connect_is_refused()
         {
