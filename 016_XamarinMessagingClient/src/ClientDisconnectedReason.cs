@@ -19,6 +19,11 @@ namespace Xamarin.Messaging.Client {
         /// The client faile for some reason, a <see cref="ClientDisconnectedEventArgs.Error"/> 
         /// exception will be present as it has happened
         /// </summary>
-        Error = 2
+        Error = 2,
+
+        /// <summary>
+        ///     The connection was closed on this end and closing it failed
+        /// </summary>
+        ManuallyDisconnected = 3
     }
 }

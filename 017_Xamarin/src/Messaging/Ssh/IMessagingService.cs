@@ -16,7 +16,7 @@ namespace Xamarin.Messaging.Ssh
 	{
 		event EventHandler Connected;
 		event EventHandler<ConnectionData> Connecting;
-		event EventHandler<DisconnectedReason> Disconnected;
+		event EventHandler<ClientDisconnectedReason> Disconnected;
 
 		bool IsConnected { get; }
 		IMessagingClient MessagingClient { get; }

@@ -16,7 +16,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Mqtt;
-using System.Net.Mqtt.Client;
+using System.Net.Mqtt.Sdk;
 using System.Reactive.Linq;
 using System.Runtime.ExceptionServices;
 using System.Security;
@@ -30,7 +30,6 @@ using Xamarin.Messaging.Client.Serialization;
 using Xamarin.Messaging.Diagnostics;
 using Xamarin.Messaging.Exceptions;
 using Xamarin.Messaging.Messages;
-using Xamarin.Messaging.Serialization;
 using Xamarin.Messaging.Ssh.Exceptions;
 using Xamarin.Messaging.Ssh.Properties;
 using Extensions = Renci.SshNet.Common.Extensions;
@@ -201,7 +200,7 @@ namespace Xamarin.Messaging.Ssh
         /// <summary>
         ///     Occurs when the service is disconnected from the broker.
         /// </summary>
-        public event EventHandler<DisconnectedReason> Disconnected = (sender, e) => { };
+        public event EventHandler<ClientDisconnectedReason> Disconnected = (sender, e) => { };
 
         /// <summary>
         ///     Gets a value indicating whether this instance is connected to the broker.
@@ -682,7 +681,7 @@ namespace Xamarin.Messaging.Ssh
                         {
                             // Error is recorded and broadcast before the original exception
                             // propagates.
-                            UpdateAgentStatus(agentInfo, AgentStatus.Error, true);
+                            UpdateAgentStatus(agentInfo, AgentStatus.Failed, true);
                             throw;
                         }
                     }
@@ -853,14 +852,14 @@ namespace Xamarin.Messaging.Ssh
         /// exceptions are caught and traced here because an exception escaping an async void method
         /// reaches no awaiting caller.
         /// </summary>
-        private async void OnConnectionDisconnected(object sender, DisconnectedEventArgs e)
+        private async void OnConnectionDisconnected(object sender, ClientDisconnectedEventArgs e)
         {
             clientsStatusDictionary.Clear();
             NotifyDisconnectedState(e.Reason);
 
             switch (e.Reason)
             {
-                case DisconnectedReason.Remote:
+                case ClientDisconnectedReason.RemoteDisconnected:
                     tracer.UserWarn(Resources.MessagingService_Disconnected_Remote);
                     if (settings.ReconnectAutomatically)
                     {
@@ -877,11 +876,11 @@ namespace Xamarin.Messaging.Ssh
 
                     break;
 
-                case DisconnectedReason.Closed:
+                case ClientDisconnectedReason.Closed:
                     tracer.Info(Resources.MessagingService_Disconnected_Closed);
                     break;
 
-                case DisconnectedReason.Error:
+                case ClientDisconnectedReason.Error:
                     tracer.Error(Resources.MessagingService_Disconnected_Error, e.Message);
                     break;
             }
@@ -976,25 +975,24 @@ namespace Xamarin.Messaging.Ssh
         /// </summary>
         private Func<int, IMessagingConnection> GetConnectionFactory()
         {
-            var defaultConfiguration = new ProtocolConfiguration().AsMessagingDefault();
+            var defaultConfiguration = new MqttConfiguration().AsMessagingDefault();
             // For example, KeepAliveEnabled true gives 10 seconds and false gives 0.
             defaultConfiguration.KeepAliveSecs = settings.KeepAliveEnabled ? (ushort)defaultKeepAliveSecs : (ushort)0;
-            defaultConfiguration.WaitingTimeoutSecs = defaultWaitingTimeoutSecs;
+            defaultConfiguration.WaitTimeoutSecs = defaultWaitingTimeoutSecs;
 
             // The port will be determined dynamically when the tunnel is established
             Func<int, IMessagingConnection> connectionFactory = port =>
                                                                {
                                                                    defaultConfiguration.Port = port;
-                                                                   var clientInitializer = new ClientInitializer(IPAddress.Loopback.ToString());
-                                                                   var client = clientInitializer.Initialize(defaultConfiguration);
-                                                                   var topicEvaluator = new TopicEvaluator(defaultConfiguration);
+                                                                   var client = MqttClient.CreateAsync(IPAddress.Loopback.ToString(), defaultConfiguration).Result;
+                                                                   var topicEvaluator = new MqttTopicEvaluator(defaultConfiguration);
                                                                    var connectionConfiguration = new MessagingConfiguration
                                                                                                  {
                                                                                                      DefaultMessagePriority = MessagePriority.Normal,
-                                                                                                     DefaultWaitingTimeoutSecs = defaultConfiguration.WaitingTimeoutSecs
+                                                                                                     DefaultWaitingTimeoutSecs = defaultConfiguration.WaitTimeoutSecs
                                                                                                  };
 
-                                                                   return new MessagingConnection(client, topicEvaluator, TopicGenerator, SerializationManager.Default, new ClientCredentials(clientId), connectionConfiguration);
+                                                                   return new MessagingConnection(client, topicEvaluator, TopicGenerator, SerializationManager.Default, new MqttClientCredentials(clientId), connectionConfiguration);
                                                                };
 
             return connectionFactory;
@@ -1199,7 +1197,7 @@ namespace Xamarin.Messaging.Ssh
         {
             if (IsConnected)
             {
-                var clientsResult = await MessagingClient.PostAsync<GetActiveClientsMessage, GetActiveClientsResult>(new GetActiveClientsMessage(), timeout: 0)
+                var clientsResult = await MessagingClient.PostAsync<GetActiveClientsMessage, GetActiveClientsResult>(new GetActiveClientsMessage(), timeoutSecs: 0)
                                                          .ConfigureAwait(false);
                 if (clientsResult.ActiveClients != null)
                 {
@@ -1237,7 +1235,7 @@ namespace Xamarin.Messaging.Ssh
             Connecting(this, connectionInfo);
         }
 
-        private void NotifyDisconnectedState(DisconnectedReason reason)
+        private void NotifyDisconnectedState(ClientDisconnectedReason reason)
         {
             Disconnected(this, reason);
         }

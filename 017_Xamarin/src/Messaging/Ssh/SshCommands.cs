@@ -10,14 +10,13 @@ using System.Threading.Tasks;
 
 using Renci.SshNet;
 
-using Xamarin.Messaging.Common.Services;
 using Xamarin.Messaging.Ssh.Exceptions;
 
 namespace Xamarin.Messaging.Ssh
 {
 	public class SshCommands : ISshCommands
 	{
-		static readonly System.Diagnostics.ITracer tracer = System.Diagnostics.Tracer.Get<SshCommands>();
+		static readonly ITracer tracer = Tracer.Get<SshCommands>();
 
 		string serverHomeDirectory;
 		ISshCommandRunner commandRunner;
@@ -313,7 +312,7 @@ namespace Xamarin.Messaging.Ssh
 			catch (UserNotLoggedInException)
 			{
 				var userName = homeDirectory.Split("/".ToCharArray()).Last();
-				tracer.Error(Properties.Strings.SshCommands.CouldNotStartAgentBecauseUserIsNotLoggedIn(userName));
+				tracer.Error(Properties.Strings.SshCommands.CouldNotStartProcessBecauseUserIsNotLoggedIn(userName));
 				throw;
 			}
 			finally

@@ -19,7 +19,7 @@ namespace Xamarin.Messaging.Ssh
 {
     public class SshMessagingConnection : IMessagingConnection
     {
-        private static readonly System.Diagnostics.ITracer tracer = System.Diagnostics.Tracer.Get<SshMessagingConnection>();
+        private static readonly ITracer tracer = Tracer.Get<SshMessagingConnection>();
 
         /// <summary>
         /// Receives the local forwarded port and builds the messaging connection that talks through
@@ -76,7 +76,7 @@ namespace Xamarin.Messaging.Ssh
         /// <summary>
         /// Starts with an empty handler so it can be raised without a null check.
         /// </summary>
-        public event EventHandler<DisconnectedEventArgs> Disconnected = (sender, e) => { };
+        public event EventHandler<ClientDisconnectedEventArgs> Disconnected = (sender, e) => { };
 
         private SshMessagingConnection(string host, int sshPort, string username, int port, MessagingAuthenticationMethod authenticationMethod)
         {
@@ -231,7 +231,7 @@ namespace Xamarin.Messaging.Ssh
                     // A failed inner disconnect is logged and reported to listeners as a manual
                     // disconnect; the teardown below still runs.
                     tracer.Warn(e, Resources.SshMessagingConnection_Dispose_Error);
-                    Disconnected(this, new DisconnectedEventArgs(DisconnectedReason.ManuallyDisconnected, e.Message));
+                    Disconnected(this, new ClientDisconnectedEventArgs(ClientDisconnectedReason.ManuallyDisconnected, e.Message));
                 }
                 finally
                 {
@@ -248,14 +248,14 @@ namespace Xamarin.Messaging.Ssh
         private async void OnSshClientDisconnected(object sender, SshDisconnectReason e)
         {
             // Only a lost connection triggers teardown; other disconnect reasons are ignored here.
-            if (e == SshDisconnectReason.ConnectionLost)
+            if (e == SshDisconnectReason.Unexpected)
             {
                 tracer.UserInfo(Resources.SshMessagingConnection_SessionDisconnected);
                 await this.DisconnectAsync().ConfigureAwait(false);
             }
         }
 
-        private async void OnMessagingConnectionDisconnected(object sender, DisconnectedEventArgs e)
+        private async void OnMessagingConnectionDisconnected(object sender, ClientDisconnectedEventArgs e)
         {
             // Listeners are notified first, even when the drop was caused by this object's own
             // DisconnectAsync.

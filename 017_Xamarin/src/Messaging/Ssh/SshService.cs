@@ -15,7 +15,7 @@ namespace Xamarin.Messaging.Ssh
 {
     public class SshService : ISshService
     {
-        private static readonly System.Diagnostics.ITracer tracer = System.Diagnostics.Tracer.Get<SshService>();
+        private static readonly ITracer tracer = Tracer.Get<SshService>();
 
         private SshMessagingConnection connection;
         private AgentCommands agentCommands;
