@@ -7,19 +7,30 @@
 //   DevTools profiler -port=N [options]    runs the profiler agent (start, stop and take snapshot handlers);
 //   DevTools start -port=N -app=PATH [-forwardPort=N] [-simulator]
 //                                          asks it to profile the app, prints the run id and the profiler log path;
-//   DevTools snapshot|stop -port=N -run=ID asks it for a heap snapshot of the run, or to stop the run.
+//   DevTools snapshot|stop -port=N -run=ID asks it for a heap snapshot of the run, or to stop the run;
+//   DevTools ssh -settings=FILE            connects to the build host over SSH (host, sshPort, user, password,
+//                                          keyFile and keyPassPhrase lines in FILE, or as options; the
+//                                          password makes the key pair the first time), starts the broker and
+//                                          the console agent there and asks the agent for its version
+//                                          through the forwarded broker port.
+// On the build host the program is Broker.exe, DevTools.exe and ProfilerAgent.exe (HostZips.targets),
+// started with options only: the name it is started under then gives the command.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
 using System.Net.Mqtt;
 using System.Net.Mqtt.Sdk;
+using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Messaging;
 using Xamarin.Messaging.Client;
 using Xamarin.Messaging.Client.Serialization;
+using Xamarin.Messaging.Exceptions;
 using Xamarin.Messaging.Profiler;
 using Xamarin.Messaging.Profiler.Agent;
+using Xamarin.Messaging.Ssh;
 
 namespace DevTools
 {
@@ -30,11 +41,48 @@ namespace DevTools
         public override string Version => typeof(ConsoleAgent).Assembly.GetName().Version.ToString();
     }
 
+    // The broker's own client: it answers which clients the broker has connected.
+    public class BrokerAgent : Agent
+    {
+        readonly MqttServer broker;
+
+        public BrokerAgent(MqttServer broker)
+        {
+            this.broker = broker;
+        }
+
+        public override string Name => BrokerInfo.Name;
+
+        public override string Version => BrokerInfo.Version;
+
+        protected override Task RegisterCustomHandlersAsync(MessageHandlerManager manager) =>
+            TryRegisterHandlerAsync(new ActiveClientsHandler(broker));
+    }
+
+    public class ActiveClientsHandler : RequestHandler<GetActiveClientsMessage, GetActiveClientsResult>
+    {
+        readonly MqttServer broker;
+
+        public ActiveClientsHandler(MqttServer broker)
+        {
+            this.broker = broker;
+        }
+
+        protected override Task<GetActiveClientsResult> ExecuteAsync(GetActiveClientsMessage message) =>
+            Task.FromResult(new GetActiveClientsResult { ActiveClients = broker.ActiveClients.ToArray() });
+    }
+
     public static class Program
     {
         public static async Task<int> Main(string[] args)
         {
             var command = args.FirstOrDefault();
+            if (command?.StartsWith("-") == true)
+            {
+                var name = Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]);
+                command = name == BrokerInfo.Name ? "broker" : name == ProfilerAgentInfo.Get().Name ? "profiler" : "agent";
+                args = args.Prepend(command).ToArray();
+            }
             var port = int.Parse(Option(args, "port") ?? "1883");
             switch (command)
             {
@@ -43,6 +91,7 @@ namespace DevTools
                     {
                         await broker.StartAsync();
                         Console.WriteLine($"Broker listening on 127.0.0.1:{port}");
+                        await new AgentConsoleRunner(new BrokerAgent(broker), args.Skip(1).Append($"-port={port}").ToArray()).RunAsync();
                         await Task.Delay(Timeout.Infinite);
                     }
                     return 0;
@@ -65,8 +114,12 @@ namespace DevTools
                 case "stop":
                     Console.WriteLine(await ProfileAsync(command, port, args));
                     return 0;
+                case "ssh":
+                    var settingsFile = Option(args, "settings");
+                    Console.WriteLine(await SshAsync(settingsFile == null ? args : args.Concat(File.ReadAllLines(settingsFile).Select(line => "-" + line)).ToArray()));
+                    return 0;
                 default:
-                    Console.Error.WriteLine("usage: DevTools broker|agent|version|profiler|start|snapshot|stop [-port=N]");
+                    Console.Error.WriteLine("usage: DevTools broker|agent|version|profiler|start|snapshot|stop|ssh [-port=N]");
                     return 2;
             }
         }
@@ -102,6 +155,45 @@ namespace DevTools
             finally
             {
                 await connection.DisconnectAsync();
+            }
+        }
+
+        // Connects to the build host as the IDE does: with the password the first time, which leaves the key
+        // pair that this and later connections use; the service then starts the broker there and the
+        // client talks to it through the forwarded port.
+        public static async Task<string> SshAsync(string[] args)
+        {
+            var service = new MessagingService();
+            var keyFile = Option(args, "keyFile") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DevTools", "id_rsa");
+            var keys = new CustomSshInformationProvider(keyFile, keyFile + ".pub", Option(args, "keyPassPhrase")?.ToSecureString());
+            Directory.CreateDirectory(Path.GetDirectoryName(keyFile));
+            var address = Option(args, "host") + ":" + Option(args, "sshPort");
+            var user = Option(args, "user");
+            var password = Option(args, "password");
+            Func<SecureString> passwordProvider = () => password?.ToSecureString();
+            var settings = new ConnectionSettings();
+            if (!keys.HasKeys() && password != null)
+            {
+                await service.ConfigureHostAsync(address, user, passwordProvider, keys, settings);
+            }
+
+            var result = await service.ConnectAsync(address, user, passwordProvider, keys, settings, CancellationToken.None);
+            result.ErrorInfo?.Throw();
+            if (!result.IsConnected)
+            {
+                throw new MessagingException(result.Message ?? "Not connected to " + address);
+            }
+
+            try
+            {
+                var agent = new AgentInfo(new ConsoleAgent().Name, new ConsoleAgent().Version);
+                await service.StartAgentAsync(agent);
+                var answer = await service.MessagingClient.PostAsync<GetAgentVersionMessage, AgentVersionResult>(new GetAgentVersionMessage { ClientId = agent.ClientId });
+                return $"{answer.ClientId} {answer.Version} through 127.0.0.1:{service.Port}";
+            }
+            finally
+            {
+                await service.DisconnectAsync();
             }
         }
 

@@ -1,5 +1,7 @@
 // Stand-in for the System.Net.Mqtt library's server: an MQTT broker listening on TCP, handing the
 // protocol on to MQTTnet's server.
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using MQTTnet.Server;
 
@@ -27,6 +29,8 @@ namespace System.Net.Mqtt
         }
 
         public bool IsRunning => server.IsStarted;
+
+        public IEnumerable<string> ActiveClients => server.GetClientsAsync().GetAwaiter().GetResult().Select(client => client.Id);
 
         public Task StartAsync() => server.StartAsync();
 

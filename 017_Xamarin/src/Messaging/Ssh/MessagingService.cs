@@ -337,7 +337,7 @@ namespace Xamarin.Messaging.Ssh
                             // connection fields.
                             var port = PortForwarder.GetAvailablePort(settings);
                             var hostToConnect = IPEndPointParser.GetAddressOrHost(address);
-                            var endpointToConnect = await IPEndPointParser.GetRemoteEndpointAsync(hostToConnect).ConfigureAwait(false);
+                            var endpointToConnect = await IPEndPointParser.GetRemoteEndpointAsync(address).ConfigureAwait(false);
 
                             // An address that does not resolve ends the call with a
                             // MessagingException before any SSH attempt is made.
@@ -446,7 +446,7 @@ namespace Xamarin.Messaging.Ssh
 
             tracer.UserInfo(Resources.MessagingService_Connecting, hostToConnect);
 
-            var endpointToConnect = await IPEndPointParser.GetRemoteEndpointAsync(hostToConnect).ConfigureAwait(false);
+            var endpointToConnect = await IPEndPointParser.GetRemoteEndpointAsync(address).ConfigureAwait(false);
 
             if (endpointToConnect == null)
             {
