@@ -93,7 +93,7 @@ namespace Xamarin.MacDev {
 		}
 
 		// Used when adding a new device from IPhoneDevice
-		public AppleDevice (AppleTeam team, IPhoneDevice device) : this()
+		public AppleDevice (AppleTeam team, IMobileDevice device) : this()
 		{
 			// Puts the device UDID into SerialNumber and the family name into DeviceClass, while
 			// Id stays unset.

@@ -43,7 +43,7 @@ namespace Xamarin.MacDev {
 		static string[] Strings (PDictionary data, string key)
 		{
 			PArray array;
-			return data.TryGetValue (key, out array) ? array.OfType<PString> ().Select (s => s.Value).ToArray () : new string[0];
+			return data.TryGetValue (key, out array) ? array.ToStringArray () : new string[0];
 		}
 
 		/// <summary>The platform as profiles name it in their Platform list.</summary>

@@ -97,6 +97,8 @@ namespace Xamarin.MacDev {
 
 		public void Add (PObject value) => items.Add (value);
 
+		public string[] ToStringArray () => items.OfType<PString> ().Select (s => s.Value).ToArray ();
+
 		public IEnumerator<PObject> GetEnumerator () => items.GetEnumerator ();
 
 		IEnumerator IEnumerable.GetEnumerator () => GetEnumerator ();
