@@ -11,8 +11,27 @@ using System.Linq;
 using Claunia.PropertyList;
 
 namespace Xamarin.MacDev {
+	public enum PObjectType {
+		Dictionary,
+		Array,
+		String,
+		Number,
+		Boolean,
+		Date,
+		Data,
+	}
+
 	public abstract class PObject {
 		internal abstract NSObject ToNSObject ();
+
+		public abstract PObjectType Type { get; }
+
+		/// <summary>A deep copy, made through the property-list form.</summary>
+		public PObject Clone () => FromNSObject (ToNSObject ());
+
+		public string ToXml () => ToNSObject ().ToXmlPropertyList ();
+
+		public static PObject FromStream (Stream stream) => FromNSObject (PropertyListParser.Parse (stream));
 
 		internal static PObject FromNSObject (NSObject value)
 		{
@@ -44,7 +63,7 @@ namespace Xamarin.MacDev {
 			var value = ToNSObject ();
 			if (binary)
 				return BinaryPropertyListWriter.WriteToArray (value);
-			return System.Text.Encoding.UTF8.GetBytes (value.ToXmlPropertyList ());
+			return System.Text.Encoding.UTF8.GetBytes (ToXml ());
 		}
 	}
 
@@ -63,32 +82,39 @@ namespace Xamarin.MacDev {
 	}
 
 	public class PString : PValueObject<string> {
+		public override PObjectType Type => PObjectType.String;
 		public PString (string value) : base (value) { }
 		internal override NSObject ToNSObject () => new NSString (Value);
 	}
 
 	public class PNumber : PValueObject<int> {
+		public override PObjectType Type => PObjectType.Number;
 		public PNumber (int value) : base (value) { }
 		internal override NSObject ToNSObject () => new NSNumber (Value);
 	}
 
 	public class PBoolean : PValueObject<bool> {
+		public override PObjectType Type => PObjectType.Boolean;
 		public PBoolean (bool value) : base (value) { }
 		internal override NSObject ToNSObject () => new NSNumber (Value);
 	}
 
 	public class PDate : PValueObject<DateTime> {
+		public override PObjectType Type => PObjectType.Date;
 		public PDate (DateTime value) : base (value) { }
 		internal override NSObject ToNSObject () => new NSDate (Value);
 	}
 
 	public class PData : PValueObject<byte[]> {
+		public override PObjectType Type => PObjectType.Data;
 		public PData (byte[] value) : base (value) { }
 		internal override NSObject ToNSObject () => new NSData (Value);
 	}
 
 	public class PArray : PObject, IEnumerable<PObject> {
 		readonly List<PObject> items;
+
+		public override PObjectType Type => PObjectType.Array;
 
 		public PArray (IEnumerable<PObject> items = null)
 		{
@@ -114,6 +140,8 @@ namespace Xamarin.MacDev {
 
 	public class PDictionary : PObject, IEnumerable<KeyValuePair<string, PObject>> {
 		readonly Dictionary<string, PObject> items = new Dictionary<string, PObject> ();
+
+		public override PObjectType Type => PObjectType.Dictionary;
 
 		public void Add (string key, PObject value) => items.Add (key, value);
 

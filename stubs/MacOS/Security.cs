@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using Foundation;
 
 namespace Security {
@@ -51,6 +52,17 @@ namespace Security {
 			var name = Path.Combine (DefaultPath, Guid.NewGuid ().ToString ("N") + Extension (record.Kind));
 			File.WriteAllBytes (name, record.ValueData.ToArray ());
 			return SecStatusCode.Success;
+		}
+	}
+
+	public static class SecIdentity {
+		/// <summary>Adds the certificate and the identity of the PKCS#12 data to the keychain, kept there without a password.</summary>
+		public static void Import (byte[] data, string password)
+		{
+			using (var cert = X509CertificateLoader.LoadPkcs12 (data, password, X509KeyStorageFlags.Exportable)) {
+				SecKeyChain.Add (new SecRecord (SecKind.Certificate) { ValueData = NSData.FromArray (cert.Export (X509ContentType.Cert)) });
+				SecKeyChain.Add (new SecRecord (SecKind.Identity) { ValueData = NSData.FromArray (cert.Export (X509ContentType.Pkcs12)) });
+			}
 		}
 	}
 }

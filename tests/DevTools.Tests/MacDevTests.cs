@@ -9,7 +9,7 @@ using Xunit;
 
 // The MacDev store, profiles and keychain live in the user's Personal folder (on Linux .NET gives
 // $HOME/Documents when it exists): these tests point HOME at a folder of their own before any
-// MacDev type reads it.
+// MacDev type reads it, then open the store as the program does first.
 public class MacDevHome
 {
     public static readonly string Path;
@@ -20,6 +20,7 @@ public class MacDevHome
         Environment.SetEnvironmentVariable("HOME", home);
         Directory.CreateDirectory(System.IO.Path.Combine(home, "Documents"));
         Path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+        DeveloperPortal.Initialize(new Version(8, 1));
     }
 
     public static void Init() { }
@@ -58,7 +59,6 @@ public class MacDevTests
     [Fact]
     public void Portal_store_keeps_a_developer_parsed_from_the_portal_answer()
     {
-        DeveloperPortal.Initialize(new Version(8, 1));
         var answer = Dict(("personId", new PNumber(42)), ("developerId", new PString("DEV1")), ("developerStatus", new PString("active")),
             ("firstName", new PString("Ada")), ("lastName", new PString("Lovelace")), ("email", new PString("ada@example.com")));
 
@@ -90,6 +90,22 @@ public class MacDevTests
         Assert.DoesNotContain("AAAA-3", current);
         Assert.Contains("AAAA-2", DeveloperPortal.GetMobileProvisions(MobileProvisionPlatform.iOS, true).Select(p => p.Uuid));
         Assert.Equal(new[] { "AAAA-3" }, DeveloperPortal.GetMobileProvisions(MobileProvisionPlatform.tvOS, true).Select(p => p.Uuid).Where(u => u.StartsWith("AAAA")));
+    }
+
+    [Fact]
+    public void Certificates_are_checked_against_the_keychain()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=Apple Inc Development", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
+        Security.SecIdentity.Import(cert.Export(X509ContentType.Pkcs12, "pw"), "pw");
+
+        AppleCertificate Portal(string serial, DateTime expires) => Newtonsoft.Json.JsonConvert.DeserializeObject<AppleCertificate>(
+            Newtonsoft.Json.JsonConvert.SerializeObject(new { serialNum = serial, expirationDate = expires, name = "Apple Development" }));
+
+        Assert.Equal(AppleCertificateStatus.Valid, Portal(cert.SerialNumber, DateTime.Now.AddDays(30)).GetCertificateStatus());
+        Assert.Equal(AppleCertificateStatus.NotInKeychain, Portal("0102", DateTime.Now.AddDays(30)).GetCertificateStatus());
+        Assert.Equal(AppleCertificateStatus.Expired, Portal(cert.SerialNumber, DateTime.Now.AddDays(-1)).GetCertificateStatus());
     }
 
     [Fact]
