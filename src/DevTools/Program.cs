@@ -124,7 +124,7 @@ namespace DevTools
             }
         }
 
-        static string Option(string[] args, string name) =>
+        public static string Option(string[] args, string name) =>
             args.Where(a => a.StartsWith("-" + name + "=")).Select(a => a.Substring(name.Length + 2)).FirstOrDefault();
 
         // Sends one profiler request to the profiler agent and returns what comes back.

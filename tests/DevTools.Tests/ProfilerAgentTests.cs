@@ -6,6 +6,8 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using JalteDor.Core;
+using JalteDor.Instruments;
+using JalteDor.Windows.ViewModels;
 using Xamarin.Messaging.Client;
 using Xamarin.Messaging.Exceptions;
 using Xamarin.Messaging.Profiler;
@@ -109,6 +111,33 @@ namespace DevTools.Tests
             Assert.Equal((started.RunId, ProfileRunErrorKind.SnapshotFailed), (error.RunId, error.ErrorKind));
             await Assert.ThrowsAnyAsync<MessagingException>(() => client.PostAsync(new TakeSnapshotMessage { RunId = "unknown" }));
             await client.PostAsync(new StopProfilingMessage { RunId = started.RunId });
+            await connection.DisconnectAsync();
+            await agent.StopAsync();
+        }
+
+        // The window's snapshot command runs SessionViewModel.TakeHeapShot, which goes to the agent as the program's does.
+        [Fact]
+        public async Task Session_of_the_window_snapshots_its_run_until_the_run_ends()
+        {
+            var (agent, connection, client) = await StartAgentAsync();
+            var commands = new TcpListener(IPAddress.Loopback, FreePort());
+            commands.Start();
+            var session = new SessionViewModel(new JalteDor.Windows.Core.Profiler(client) { ForwardPort = ((IPEndPoint)commands.LocalEndpoint).Port }, new Instrument[0]);
+            session.Options = new ProfileOptions { ExecutableFileName = App("exec sleep 30") };
+            Assert.False(session.CanTakeHeapShot());
+
+            await session.Runner.StartAsync();
+            Assert.Equal(SessionStatus.Running, session.Status);
+            var accepted = commands.AcceptTcpClientAsync();
+            await session.TakeHeapShot();
+            using (var reader = new StreamReader((await accepted).GetStream()))
+                Assert.Equal("heapshot", await reader.ReadLineAsync());
+
+            await session.Runner.StopAsync();
+            for (var i = 0; i < 200 && session.Status != SessionStatus.Stopped; i++)
+                await Task.Delay(100);
+            Assert.False(session.CanTakeHeapShot());
+            commands.Stop();
             await connection.DisconnectAsync();
             await agent.StopAsync();
         }
