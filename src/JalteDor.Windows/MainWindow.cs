@@ -1,8 +1,9 @@
 // The profiler's main window and its views in their plainest form (the window's own files are not in the
-// tree): the parts that the commands act on (the profilers view with its chart scale and instrument list, the allocations and time
+// tree): the parts that the commands act on (the profilers view with its chart scale, instrument list and charts, the allocations and time
 // views with their filter boxes, the extended panel, the target chooser), Start and Stop buttons for the
 // session, and a menu of the commands with their key gestures.
 using System;
+using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
@@ -11,10 +12,13 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
+using JalteDor.Instruments;
 using JalteDor.Windows.Commands;
 using JalteDor.Windows.Controls;
+using JalteDor.Windows.Controls.Chart;
 using JalteDor.Windows.ViewModels;
 using JalteDor.Windows.Views;
+using Xamarin.DataEngine.Windows.Views.Charts;
 
 namespace JalteDor.Windows
 {
@@ -29,6 +33,14 @@ namespace JalteDor.Windows
             ProfilersViewControl.ProfilerInstrumentsList.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(InstrumentListViewModel.CurrentSelectedInstrument)) { Source = session.InstrumentList });
             TimeProfilerViewControl.Visibility = Visibility.Collapsed;
             MachineTargetView.DataContext = session;
+            session.InstrumentList.Instruments.CollectionChanged += (sender, e) =>
+            {
+                foreach (var instrument in e.NewItems?.OfType<Instrument>() ?? Enumerable.Empty<Instrument>())
+                {
+                    var charts = ProfilersViewControl.Charts;
+                    charts.Items.Add(instrument is TimeInstrument ? new TimeProfilerChart(charts.GetNextAvailableSpot()) : new AllocationsChart(charts.GetNextAvailableSpot()));
+                }
+            };
             session.ShowLibraryDialogRequested += (sender, e) =>
             {
                 foreach (var instrument in session.Library.Except(session.InstrumentList.Instruments).ToList())
@@ -104,8 +116,13 @@ namespace JalteDor.Windows
         {
             SetDock(ChartScaler, Dock.Top);
             Children.Add(ChartScaler);
+            SetDock(ProfilerInstrumentsList, Dock.Left);
             Children.Add(ProfilerInstrumentsList);
+            Children.Add(Charts);
         }
+
+        // A timeline chart for each instrument listed: time for the time instrument, allocations for the others.
+        public ChartControl Charts { get; } = new ChartControl { ChartHeight = 75, MinWidth = 300, Items = new ObservableCollection<BaseAreaChart>() };
 
         public Slider ChartScaler { get; } = new Slider { Minimum = 1, Maximum = 10, LargeChange = 1, Width = 150 };
 
