@@ -1,5 +1,7 @@
 // Stand-in for the System.Net.Mqtt library's client: an MQTT 3.1.1 client over TCP that hands the
-// protocol on to MQTTnet and exposes the received messages as an observable stream.
+// protocol on to MQTTnet and exposes the received messages as an observable stream. The stream replays
+// to a new observer what it received within the wait timeout (MqttConfiguration.WaitTimeoutSecs), so
+// that a reply which arrives before the wait for it subscribes, right after the publish, still reaches it.
 using System.Buffers;
 using System.Reactive.Subjects;
 using System.Threading;
@@ -40,13 +42,14 @@ namespace System.Net.Mqtt
             readonly string hostAddress;
             readonly MqttConfiguration configuration;
             readonly MQTTnet.IMqttClient client = new MqttClientFactory().CreateMqttClient();
-            readonly Subject<MqttApplicationMessage> messages = new Subject<MqttApplicationMessage>();
+            readonly ReplaySubject<MqttApplicationMessage> messages;
             bool disconnecting;
 
             public MqttNetClient(string hostAddress, MqttConfiguration configuration)
             {
                 this.hostAddress = hostAddress;
                 this.configuration = configuration;
+                messages = new ReplaySubject<MqttApplicationMessage>(TimeSpan.FromSeconds(configuration.WaitTimeoutSecs));
                 client.ApplicationMessageReceivedAsync += e =>
                 {
                     messages.OnNext(new MqttApplicationMessage(e.ApplicationMessage.Topic, e.ApplicationMessage.Payload.ToArray()));

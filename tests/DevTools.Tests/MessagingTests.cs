@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Mqtt;
@@ -103,6 +104,32 @@ namespace DevTools.Tests
             await connection.DisconnectAsync();
             await agent.StopAsync();
             Assert.False(agent.IsRunning);
+        }
+
+        // As the README starts them, each a process of its own: a reply can reach the asker before its
+        // wait for it is set up, and the client's stream keeps it for the wait.
+        [Fact]
+        public async Task Version_requests_in_a_row_are_all_answered_and_the_monitored_agent_keeps_running()
+        {
+            Process DevTools(string args) => Process.Start(new ProcessStartInfo("dotnet", $"DevTools.dll {args} -port={port}") { RedirectStandardOutput = true });
+            using var agent = DevTools("agent -sessionId=t1");
+            try
+            {
+                var started = Stopwatch.StartNew();
+                Assert.Equal("XMA-Initialized-t1", await agent.StandardOutput.ReadLineAsync());
+                for (var i = 0; i < 10; i++)
+                {
+                    using var version = DevTools("version");
+                    Assert.Equal("DevTools0000 0.0.0.0", (await version.StandardOutput.ReadToEndAsync()).Trim());
+                }
+                // The agent pings itself every 5 seconds and stops when a ping goes unanswered.
+                await Task.Delay(TimeSpan.FromSeconds(Math.Max(0, 12 - started.Elapsed.TotalSeconds)));
+                Assert.False(agent.HasExited);
+            }
+            finally
+            {
+                agent.Kill();
+            }
         }
 
         [Fact]
