@@ -223,7 +223,7 @@ namespace Xamarin.MacDev {
 			var kp = kpgen.GenerateKeyPair ();
 			var asf = new BouncyCastle.Crypto.Operators.Asn1SignatureFactory ("SHA1WITHRSA", kp.Private, new BouncyCastle.Security.SecureRandom ());
 			var key = (BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)kp.Private;
-			var rsa = BouncyCastle.Security.DotNetUtilities.ToRSA (key);
+			var rsa = System.Security.Cryptography.RSA.Create (BouncyCastle.Security.DotNetUtilities.ToRSAParameters (key));
 
 			var pkcs10CertificationRequest = new BouncyCastle.Pkcs.Pkcs10CertificationRequest (asf, name1, kp.Public, null, kp.Private);
 			var sb = new StringBuilder ();

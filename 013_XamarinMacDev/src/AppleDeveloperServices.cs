@@ -1739,7 +1739,7 @@ namespace Xamarin.MacDev {
 			// ... and download the resulting development certificate
 			ctx.CreatedCertificate = await DownloadCertificate (ctx, team, type, certificateInfo.Item1.Id).ConfigureAwait (false);
 			// Attach the private key
-			ctx.CreatedCertificate.PrivateKey = certificateInfo.Item2;
+			ctx.CreatedCertificate = ctx.CreatedCertificate.CopyWithPrivateKey ((RSA) certificateInfo.Item2);
 
 			// Import cert and private key
 			var password = Guid.NewGuid ();

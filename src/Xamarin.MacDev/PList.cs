@@ -172,7 +172,7 @@ namespace Xamarin.MacDev {
 			IEnumerable<PObject> values = TryGetValue ("UIDeviceFamily", out array) ? array
 				: TryGetValue ("UIDeviceFamily", out number) ? new PObject[] { number }
 				: new PObject[] { new PNumber (1) };
-			var family = AppleDeviceFamily.None;
+			var family = default (AppleDeviceFamily);
 			foreach (var value in values) {
 				int n;
 				if (value is PNumber pn)

@@ -4,10 +4,10 @@
 using System;
 
 namespace Xamarin.MacDev {
-	/// <summary>Device families as flags; a UIDeviceFamily number N is the flag 1 &lt;&lt; (N - 1).</summary>
+	/// <summary>Device families as flags; a UIDeviceFamily number N is the flag 1 &lt;&lt; (N - 1). The device sync lists
+	/// each value, which must therefore all have a name in the portal's API (ToAppleApiString).</summary>
 	[Flags]
 	public enum AppleDeviceFamily {
-		None = 0,
 		iPhone = 1 << 0,
 		iPad = 1 << 1,
 		TV = 1 << 2,
