@@ -750,6 +750,7 @@ namespace Xamarin.MacDev {
 						if (deviceInDB == null) {
 							DeveloperPortal.Add (device);
 						} else {
+							device.PrimaryKey = deviceInDB.PrimaryKey;
 							DeveloperPortal.Update (device);
 						}
 

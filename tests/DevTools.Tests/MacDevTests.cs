@@ -26,6 +26,7 @@ public class MacDevHome
     public static void Init() { }
 }
 
+[Collection("MacDev")]
 public class MacDevTests
 {
     public MacDevTests() => MacDevHome.Init();
