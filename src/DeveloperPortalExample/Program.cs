@@ -47,12 +47,13 @@ namespace DeveloperPortalExample
                 (Guid passItemId, out string passwd) => (passwd = password) != null,
                 (object transientFor, string userName, int length, out string securityCode) =>
                 {
-                    securityCode = code;
-                    if (securityCode == null)
+                    // Each call signs in again; the code read once is given again.
+                    if (code == null)
                     {
                         Console.Write($"Two-step code for {userName} ({length} digits): ");
-                        securityCode = Console.ReadLine();
+                        code = Console.ReadLine();
                     }
+                    securityCode = code;
                     return !string.IsNullOrEmpty(securityCode);
                 });
 
