@@ -113,6 +113,7 @@ namespace Xamarin.Messaging.Client
             // GetTypes returns them.
             var handlers = from type in assembly.GetTypes()
                            where typeof(IRequestHandler).IsAssignableFrom(type)
+                           where !type.IsAbstract
                            select type;
 
             foreach (var handler in handlers)
@@ -144,8 +145,8 @@ namespace Xamarin.Messaging.Client
                 // Invoke returns the async method's Task<bool>, and awaiting it surfaces the
                 // ObjectDisposedException of a disposed manager. The overall result stays true
                 // only while every registration attempted reports true.
-                result = result && await ((Task<bool>)registerAsync.Invoke(this, new[] { handlerInstance }))
-                                    .ConfigureAwait(false);
+                result = await ((Task<bool>)registerAsync.Invoke(this, new[] { handlerInstance }))
+                                    .ConfigureAwait(false) && result;
             }
 
             return result;
@@ -269,13 +270,14 @@ namespace Xamarin.Messaging.Client
 
             tracer.Verbose(Resources.MessageHandlerManager_RegisteringMessageHandler, messageHandler.GetType().FullName);
 
+            IDisposable messageSubscription = null;
             try
             {
                 // A one-type handler listens to both plain messages and requests of TMessage, so
                 // the same HandleAsync serves fire-and-forget sends and requests that expect an
                 // answer.
                 var messageReceiver = await this.client.Receiver.GetMessageReceiverAsync<TMessage>().ConfigureAwait(false);
-                var messageSubscription = messageReceiver.Stream.Subscribe(
+                messageSubscription = messageReceiver.Stream.Subscribe(
                     async (message) =>
                         {
                             try
@@ -333,6 +335,11 @@ namespace Xamarin.Messaging.Client
             }
             catch (Exception e)
             {
+                if (messageSubscription != null)
+                {
+                    messageSubscription.Dispose();
+                }
+
                 tracer.Error(e, Resources.MessageHandlerManager_Register_Error, typeof(TMessage));
                 return false;
             }
