@@ -215,16 +215,17 @@ namespace Xamarin.Messaging.Client
                         // Unhooked before disconnecting, so the self-initiated drop is not also
                         // reported through OnClientDisconnected.
                         this.innerClient.Disconnected -= this.OnClientDisconnected;
-                        await this.innerClient.DisconnectAsync().ConfigureAwait(false);
                         // Waits at most MessagingDisconnectTimeout for the inner client's next
                         // Disconnected event. If none arrives, the timeout throws into the catch
                         // below, which reports an Error reason instead of Closed.
-                        var innerClientDisconnected = await Observable.FromEventPattern<MqttEndpointDisconnected>(
+                        var innerClientDisconnectedAwaiter = Observable.FromEventPattern<MqttEndpointDisconnected>(
                             eventHandler => this.innerClient.Disconnected += eventHandler,
                             eventHandler => this.innerClient.Disconnected -= eventHandler)
                             .FirstOrDefaultAsync()
                             .Timeout(MessagingContext.MessagingDisconnectTimeout)
                             .GetAwaiter();
+                        await this.innerClient.DisconnectAsync().ConfigureAwait(false);
+                        var innerClientDisconnected = await innerClientDisconnectedAwaiter;
 
                         // Invoke the Broker Disconnected event
                         this.Disconnected(this, new ClientDisconnectedEventArgs(ClientDisconnectedReason.Closed, innerClientDisconnected.EventArgs.Message));
