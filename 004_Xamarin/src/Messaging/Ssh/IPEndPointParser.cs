@@ -81,9 +81,9 @@ namespace Xamarin.Messaging.Ssh
             }
 
             int portNumber = 0;
-            // Unlike GetAddressOrHost, empty parts are dropped here, so "build:" yields one part
-            // and the default 22; "build:abc" fails to parse and also falls back to the default.
-            var addressParts = address.Split(":".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            // As in GetAddressOrHost, empty parts are kept, so "build:" yields an empty port and
+            // the default 22; "build:abc" fails to parse and also falls back to the default.
+            var addressParts = address.Split(':');
             if (addressParts.Count() == 2)
             {
                 if (!int.TryParse(addressParts.Last(), out portNumber))
