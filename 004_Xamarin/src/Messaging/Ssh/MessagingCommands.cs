@@ -568,7 +568,7 @@ namespace Xamarin.Messaging.Ssh
             }
             else
             {
-                tracer.Verbose(PathResources.MessagingCommands_Upload_Successfully, file, serverPath);
+                tracer.Warn(PathResources.MessagingCommands_Install_Error, file, serverPath);
             }
         }
 
@@ -648,13 +648,17 @@ namespace Xamarin.Messaging.Ssh
 
         private IEnumerable<string> GetLocalDirectoryChecksum(string path, string version)
         {
-            var name = Path.GetDirectoryName(path);
+            var name = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             var checksumFile = this.GetLocalChecksumFileName(name, version);
             if (File.Exists(checksumFile))
             {
-                // The directory's own last-write time is compared against the checksum file, using
-                // the same strictly-older rule as for zips.
-                if (File.GetLastWriteTimeUtc(path) < File.GetLastWriteTimeUtc(checksumFile))
+                // The latest last-write time of the directory and everything under it is compared
+                // against the checksum file, using the same strictly-older rule as for zips.
+                var latestWrite = Directory.EnumerateFileSystemEntries(path, "*", SearchOption.AllDirectories)
+                    .Select(e => File.GetLastWriteTimeUtc(e))
+                    .Concat(new[] { File.GetLastWriteTimeUtc(path) })
+                    .Max();
+                if (latestWrite < File.GetLastWriteTimeUtc(checksumFile))
                 {
                     return File.ReadLines(checksumFile);
                 }
