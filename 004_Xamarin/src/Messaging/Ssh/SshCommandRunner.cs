@@ -169,6 +169,7 @@ namespace Xamarin.Messaging.Ssh
             if (output == null)
             {
                 // A missing marker means sudo did not run the echo within the timeout.
+                shell.Dispose();
                 throw new SshCommandException(Resources.SshCommandRunner_SudoHandshake_Error);
             }
 
