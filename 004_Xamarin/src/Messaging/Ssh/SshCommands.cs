@@ -414,8 +414,11 @@ namespace Xamarin.Messaging.Ssh
 				var errorMessage = string.IsNullOrEmpty(command.Error)
 									   ? Resources.SshCommands_SshKeysGenerationFailed
 									   : string.Format(Resources.SshCommands_SshKeysGenerationFailedDetailed, command.Error);
+				command.Dispose();
 				throw new SshKeysGenerationException(errorMessage);
 			}
+
+			command.Dispose();
 
 			// The local folder is created first so both downloads have a place to land.
 			if (!Directory.Exists(Path.GetDirectoryName(privateKeyFile)))
@@ -446,7 +449,9 @@ namespace Xamarin.Messaging.Ssh
 			var serverPath = await GetSshServerPathAsync().ConfigureAwait(false);
 			var commandText = $"grep \"{EscapeForDoubleQuotes(publicKeyFileContent)}\" \"{serverPath}/authorized_keys\"";
 			var command = await commandRunner.ExecuteCommandAsync(commandText, logError: true).ConfigureAwait(false);
-			return !string.IsNullOrEmpty(command.Result);
+			var result = !string.IsNullOrEmpty(command.Result);
+			command.Dispose();
+			return result;
 		}
 
 		/// <summary>
@@ -724,7 +729,7 @@ namespace Xamarin.Messaging.Ssh
 			}
             
 			return $"find \"{EscapeForDoubleQuotes(PlatformPath.GetPathForUnix(directory))}\" -type f | " +
-			       $"while read line ; do {md5Tool} \"$line\" | awk \"{{ print $1 }}\" ; done";
+			       $"while read line ; do {md5Tool} \"$line\" | cut -d \" \" -f 1 ; done";
 		}
 
 		/// <summary>
