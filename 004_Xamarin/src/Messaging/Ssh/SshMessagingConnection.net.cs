@@ -72,7 +72,7 @@ namespace Xamarin.Messaging.Ssh
 
         public IMessagingScpClient ScpClient
         {
-            get { return scpClient.Value; }
+            get { return scpClient != null ? scpClient.Value : null; }
         }
 
         public IPortForwarder Forwarder { get; }

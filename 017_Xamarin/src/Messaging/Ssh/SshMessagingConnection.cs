@@ -141,7 +141,7 @@ namespace Xamarin.Messaging.Ssh
 
         public SshClient SshClient => this.sshClient;
 
-        public IMessagingScpClient ScpClient => this.scpClient.Value;
+        public IMessagingScpClient ScpClient => this.scpClient?.Value;
 
         public IPortForwarder Forwarder { get; }
 
