@@ -528,10 +528,10 @@ namespace Xamarin.Messaging.Ssh
 
 			StringBuilder commandTextBuilder = new StringBuilder ();
 			commandTextBuilder.AppendFormat ("if test -f {0}/authorized_keys; ", sshServerPath);
-			// grep -v exits 0 only when at least one line is kept. In that case the filtered copy
-			// replaces authorized_keys; otherwise the else branch just removes the temp file. So
-			// if every line matches the key, authorized_keys is left as it was.
-			commandTextBuilder.AppendFormat ("then if grep -v \"{0}\" {1}/authorized_keys > ~/.ssh/tmp; ", EscapeForDoubleQuotes (publicKeyFileContent), sshServerPath);
+			// grep -v exits 0 when lines are kept and 1 when none are. In both cases the filtered copy
+			// replaces authorized_keys; on a grep error the else branch just removes the temp file.
+			// So if every line matches the key, authorized_keys ends up empty.
+			commandTextBuilder.AppendFormat ("then grep -v \"{0}\" {1}/authorized_keys > ~/.ssh/tmp; if test $? -le 1; ", EscapeForDoubleQuotes (publicKeyFileContent), sshServerPath);
 			commandTextBuilder.AppendFormat ("then cat {0}/tmp > {0}/authorized_keys && rm {0}/tmp; ", sshServerPath);
 			commandTextBuilder.AppendFormat ("else rm {0}/tmp; ", sshServerPath);
 			commandTextBuilder.Append ("fi; fi");
@@ -678,7 +678,7 @@ namespace Xamarin.Messaging.Ssh
 			} else {
 				// The doubled braces are string.Format escapes and yield a single-brace awk
 				// program; the first field of each md5sum line is the digest.
-				return string.Format ("find \"{0}\" -type f | while read line ; do {1} \"$line\" | awk \"{{ print $1 }}\" ; done", EscapeForDoubleQuotes (PlatformPath.GetPathForUnix (directory)), md5Tool);
+				return string.Format ("find \"{0}\" -type f | while read line ; do {1} \"$line\" | awk \"{{ print \\$1 }}\" ; done", EscapeForDoubleQuotes (PlatformPath.GetPathForUnix (directory)), md5Tool);
 			}
 		}
 

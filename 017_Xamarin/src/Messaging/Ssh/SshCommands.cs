@@ -437,7 +437,7 @@ namespace Xamarin.Messaging.Ssh
 			var commandText = new StringBuilder();
 
 			commandText.AppendFormat("if test -f {0}/authorized_keys; ", sshKeysPath);
-			commandText.AppendFormat("then if grep -v {0} {1}/authorized_keys > ~/.ssh/tmp; ", QuoteForShell(publicKeyFileContent), sshKeysPath);
+			commandText.AppendFormat("then grep -v {0} {1}/authorized_keys > ~/.ssh/tmp; if test $? -le 1; ", QuoteForShell(publicKeyFileContent), sshKeysPath);
 			commandText.AppendFormat("then cat {0}/tmp > {0}/authorized_keys && rm {0}/tmp; ", sshKeysPath);
 			commandText.AppendFormat("else rm {0}/tmp; ", sshKeysPath);
 			commandText.Append("fi; ");
