@@ -45,9 +45,12 @@ namespace Xamarin.Messaging.Ssh
             {
                 // Keys that exist without a stored passphrase are renamed to unsecured-id_rsa and
                 // unsecured-id_rsa.pub, freeing the original names for the new protected keys.
-                // File.Move throws if those target names already exist.
+                // Unsecured files left by an earlier run are revoked remotely and deleted first.
                 if(informationProvider.HasKeys())
                 {
+                    await CheckUnsecureKeyAuthorizationAsync(connection.ScpClient).ConfigureAwait(false);
+                    File.Delete(GetUnsecuredPrivateKeyFileName());
+                    File.Delete(GetUnsecuredPublicKeyFileName());
                     File.Move(privateFile, GetUnsecuredPrivateKeyFileName());
                     File.Move(publicFile, GetUnsecuredPublicKeyFileName());
                 }

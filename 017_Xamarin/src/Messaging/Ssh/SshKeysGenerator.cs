@@ -53,7 +53,11 @@ namespace Xamarin.Messaging.Ssh
                 {
                     // Existing unprotected keys are renamed rather than deleted, so
                     // CheckUnsecureKeyAuthorizationAsync can later find the old public key and
-                    // revoke it on the server. File.Move throws if a renamed copy already exists.
+                    // revoke it on the server. A renamed copy left by an earlier run is revoked
+                    // and deleted first.
+                    await CheckUnsecureKeyAuthorizationAsync(connection.ScpClient).ConfigureAwait(false);
+                    File.Delete(GetUnsecuredPrivateKeyFileName());
+                    File.Delete(GetUnsecuredPublicKeyFileName());
                     File.Move(privateKeyFile, GetUnsecuredPrivateKeyFileName());
                     File.Move(publicKeyFile, GetUnsecuredPublicKeyFileName());
                 }
