@@ -26,6 +26,15 @@ namespace System.Net
                 return true;
             }
 
+            if (address.IsIPv4MappedToIPv6)
+            {
+                address = address.MapToIPv4();
+            }
+            else if (address.AddressFamily == AddressFamily.InterNetworkV6)
+            {
+                return false;
+            }
+
             byte[] ipBytes = address.GetAddressBytes();
 
             switch (ipBytes[0])
