@@ -98,10 +98,17 @@ namespace Xamarin.Messaging.Ssh
             {
                 this.messagingService.AgentStatusChanged -= OnAgentStatusChanged;
 
-                this.agentDisconnectionSubscription?.Dispose();
-                this.agentDisconnectionSubscription = null;
+                lock (this.lockObject)
+                {
+                    this.agentDisconnectionSubscription?.Dispose();
+                    this.agentDisconnectionSubscription = null;
+                    this.disposed = true;
+                }
 
-                this.agentDisconnectionTask?.Dispose();
+                if (this.agentDisconnectionTask != null && this.agentDisconnectionTask.IsCompleted)
+                {
+                    this.agentDisconnectionTask.Dispose();
+                }
                 this.agentDisconnectionTask = null;
 
                 // The flag is set only on the managed path, so a call with false changes nothing
@@ -142,13 +149,24 @@ namespace Xamarin.Messaging.Ssh
 
                 // Last-will payloads are matched by substring on the agent's ClientId, and each
                 // match logs the payload and cancels.
-                agentDisconnectionSubscription = lastWill.Stream
+                var subscription = lastWill.Stream
                     .Where(w => w.Contains(agentInfo.ClientId))
                     .Subscribe(w =>
                     {
                         tracer.Warn(w);
                         RequestCancellation();
                     });
+
+                lock (this.lockObject)
+                {
+                    if (!this.disposed)
+                    {
+                        agentDisconnectionSubscription = subscription;
+                        subscription = null;
+                    }
+                }
+
+                subscription?.Dispose();
             }
             catch (Exception e)
             {
