@@ -50,6 +50,11 @@ namespace Xamarin.DataEngine.Windows.Views.Charts
         /// </summary>
         private Func<Point, bool> DefaultCheck = _ => false;
 
+        public ChartControl()
+        {
+            SetCurrentValue(ItemsDependencyProperty, new ObservableCollection<BaseAreaChart>());
+        }
+
         public static readonly DependencyProperty RelativeHeaderProperty = DependencyProperty.Register(
            "RelativeHeader", typeof(FrameworkElement), typeof(ChartControl),
                new FrameworkPropertyMetadata(null));
@@ -277,7 +282,7 @@ namespace Xamarin.DataEngine.Windows.Views.Charts
                 // Rows are ChartHeight plus one pixel tall; with ChartHeight 49, Y = 120 gives
                 // 2.4, and the cast makes it row 2.
                 var controlIndexSelected = p.Y / (ChartHeight + 1);
-                if (controlIndexSelected >= 0 && controlIndexSelected <= Items.Count)
+                if (controlIndexSelected >= 0 && controlIndexSelected < Items.Count)
                 {
                     SelectedIndex = (int)controlIndexSelected;
                 }
@@ -329,8 +334,8 @@ namespace Xamarin.DataEngine.Windows.Views.Charts
             mouseUp.ObserveOn(DispatcherScheduler.Current).Subscribe(OnMouseUpOnChartControl).DisposeWith(SubscriptionDisposables);
             SubscribeMouseDown();
 
-            // Pairs each hover timestamp with the positions of the move events that follow it.
-            var mouseMoveData = mouseMoveHeadTimer.SelectMany(timein => mouseMove, (timein, pos) => new { pos, timein });
+            // Pairs each hover timestamp with the position of the move event that follows it.
+            var mouseMoveData = mouseMoveHeadTimer.SelectMany(timein => mouseMove.Take(1), (timein, pos) => new { pos, timein });
             mouseMoveData.ObserveOn(DispatcherScheduler.Current).Subscribe(async p =>
             {
                 // Picks the row under the pointer the same way as a click; outside the rows the
@@ -537,7 +542,7 @@ namespace Xamarin.DataEngine.Windows.Views.Charts
         private void ExpandSelectionToEnd()
         {
             var left = GetLeft(selectionSlider);
-            selectionSlider.Width = Width - left;
+            selectionSlider.Width = ActualWidth - left;
         }
 
         private void ExpandSelectionSlider(Point currentPosition, double time, Point startSelection)
