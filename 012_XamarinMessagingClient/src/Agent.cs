@@ -233,7 +233,25 @@ namespace Xamarin.Messaging.Client
 
             // With the default `HandleInitializationErrorAsync`, the first collected error is
             // rethrown here, so the start fails and `IsRunning` is never set.
-            await HandleInitializationErrorsAsync(initializationErrors).ConfigureAwait(false);
+            try
+            {
+                await HandleInitializationErrorsAsync(initializationErrors).ConfigureAwait(false);
+            }
+            catch
+            {
+                messageHandlerManager?.Dispose();
+                messageHandlerManager = null;
+
+                if (connection != null)
+                {
+                    connection.Disconnected -= OnConnectionDisconnected;
+                    await connection.DisconnectAsync()
+                        .ConfigureAwait(false);
+                    connection = null;
+                }
+
+                throw;
+            }
 
             tracer.Info(Resources.Agent_Started, Name, Version);
             IsRunning = true;
