@@ -185,7 +185,15 @@ namespace Xamarin.Messaging.Client
                 return;
             }
 
-            var cultureInfo = CultureInfo.GetCultureInfo(culture);
+            CultureInfo cultureInfo;
+            try
+            {
+                cultureInfo = CultureInfo.GetCultureInfo(culture);
+            }
+            catch (CultureNotFoundException)
+            {
+                return;
+            }
             // A culture whose display name contains "unknown" is skipped, leaving the thread
             // culture unchanged.
             if (cultureInfo.DisplayName.ToLowerInvariant().Contains("unknown"))

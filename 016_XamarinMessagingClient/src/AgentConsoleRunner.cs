@@ -188,8 +188,8 @@ namespace Xamarin.Messaging.Client
 
         /// <summary>
         /// A null or empty name leaves cultures unchanged, and so does a name whose display name
-        /// contains "unknown"; a name the framework rejects makes GetCultureInfo throw
-        /// CultureNotFoundException. Only the constructing thread's cultures change.
+        /// contains "unknown" or that the framework rejects. Only the constructing thread's
+        /// cultures change.
         /// </summary>
         void SetCulture(string culture)
         {
@@ -198,7 +198,15 @@ namespace Xamarin.Messaging.Client
                 return;
             }
 
-            var cultureInfo = CultureInfo.GetCultureInfo(culture);
+            CultureInfo cultureInfo;
+            try
+            {
+                cultureInfo = CultureInfo.GetCultureInfo(culture);
+            }
+            catch (CultureNotFoundException)
+            {
+                return;
+            }
 
             if (cultureInfo.DisplayName.ToLowerInvariant().Contains("unknown"))
             {
