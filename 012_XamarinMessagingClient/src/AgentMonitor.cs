@@ -24,6 +24,7 @@ namespace Xamarin.Messaging.Client
         private Task agentDisconnectionTask;
         private IDisposable agentDisconnectionSubscription;
         private bool disposed;
+        private readonly object syncLock = new object();
 
         public AgentMonitor(AgentInfo info, IMessagingClient client)
         {
@@ -54,13 +55,19 @@ namespace Xamarin.Messaging.Client
 
             if (disposing)
             {
-                agentDisconnectionSubscription?.Dispose();
-                agentDisconnectionSubscription = null;
+                lock (syncLock)
+                {
+                    agentDisconnectionSubscription?.Dispose();
+                    agentDisconnectionSubscription = null;
 
-                agentDisconnectionTask?.Dispose();
-                agentDisconnectionTask = null;
+                    if (agentDisconnectionTask != null && agentDisconnectionTask.IsCompleted)
+                    {
+                        agentDisconnectionTask.Dispose();
+                    }
+                    agentDisconnectionTask = null;
 
-                disposed = true;
+                    disposed = true;
+                }
             }
         }
 
@@ -78,13 +85,22 @@ namespace Xamarin.Messaging.Client
             // Last-will payloads are read as plain strings; any one whose text contains this
             // agent's ClientId counts as its disconnection, is logged as a warning and cancels the
             // token.
-            agentDisconnectionSubscription = receiver.Stream
+            var subscription = receiver.Stream
                                                      .Where(w => w.Contains(info.ClientId))
                                                      .Subscribe(w =>
                                                                 {
                                                                     tracer.Warn(w);
                                                                     cancellationSource.Cancel();
                                                                 });
+            lock (syncLock)
+            {
+                if (!disposed)
+                {
+                    agentDisconnectionSubscription = subscription;
+                    return;
+                }
+            }
+            subscription.Dispose();
         }
     }
 }
