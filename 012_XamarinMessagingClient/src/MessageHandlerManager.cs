@@ -96,8 +96,8 @@ namespace Xamarin.Messaging.Client
         public async Task RegisterHandlersAsync(Assembly assembly)
         {
             // Any type assignable to IRequestHandler is a candidate, including interfaces and
-            // abstract types. Those with no closed generic type in their class chain are skipped
-            // below.
+            // abstract types. Abstract types and those with no closed generic type in their class
+            // chain are skipped below.
             var types = assembly.GetTypes().Where(type => typeof(IRequestHandler).IsAssignableFrom(type));
             foreach (var type in types)
             {
@@ -105,7 +105,7 @@ namespace Xamarin.Messaging.Client
                 // as X<Ping, Pong>, the arguments are [Ping, Pong] and they become TMessage and
                 // TResult.
                 var handlerType = this.GetGenericType(type);
-                if (handlerType == null)
+                if (handlerType == null || type.IsAbstract)
                 {
                     continue;
                 }
@@ -459,7 +459,8 @@ namespace Xamarin.Messaging.Client
             /// </summary>
             private void SendHandledStatus()
             {
-                if (this.manager.NotifyHandlerExecutionStatus &&
+                if (this.startHandlingDateTime != default(DateTime) &&
+                    this.manager.NotifyHandlerExecutionStatus &&
                     this.manager.Client != null &&
                     this.manager.Client.IsConnected)
                 {

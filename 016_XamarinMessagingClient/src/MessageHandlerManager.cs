@@ -420,7 +420,7 @@ namespace Xamarin.Messaging.Client
 
             private void SendHandledStatus() 
             {
-                if(!manager.NotifyHandlerExecutionStatus || manager.Client == null || !manager.Client.IsConnected) 
+                if(startHandlingDateTime == default(DateTime) || !manager.NotifyHandlerExecutionStatus || manager.Client == null || !manager.Client.IsConnected) 
                 {
                     return;
                 }
