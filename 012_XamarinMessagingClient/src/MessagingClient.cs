@@ -307,22 +307,25 @@ namespace Xamarin.Messaging.Client
 
         var applicationMessage = builder.GetMessage();
         tracer.Verbose(Resources.MessagingClient_SendingRequest, typeof(TRequest).FullName, applicationMessage.Topic);
-        // Awaited rather than blocked on as in Send; publish failures reach the general catch and
-        // become a MessagingException.
-        await innerClient.PublishAsync(applicationMessage, priority.AsQualityOfService(), retain).ConfigureAwait(false);
-
         // Both topics are built with this client's own Id, so only replies addressed to this
         // client can match.
         var responseTopic = GetResponseTopic(evaluatedTopic);
         var errorTopic = GetErrorTopic(evaluatedTopic);
 
-        // Checked again after publishing: a cancellation during subscribe or publish stops before
-        // the wait, though the request has already been sent.
-        cancellationToken.ThrowIfCancellationRequested();
+        // The response observable is subscribed before publishing so a quick reply is not missed.
         // ToTask(cancellationToken) ends the wait with an OperationCanceledException on
         // cancellation, while an expired Timeout throws TimeoutException, which falls to the
         // general catch.
-        var responseMessage = await GetResponseObservable(correlationId, timeoutSecs, responseTopic, errorTopic).ToTask(cancellationToken).ConfigureAwait(false);
+        var responseTask = GetResponseObservable(correlationId, timeoutSecs, responseTopic, errorTopic).ToTask(cancellationToken);
+
+        // Awaited rather than blocked on as in Send; publish failures reach the general catch and
+        // become a MessagingException.
+        await innerClient.PublishAsync(applicationMessage, priority.AsQualityOfService(), retain).ConfigureAwait(false);
+
+        // Checked again after publishing: a cancellation during subscribe or publish stops before
+        // the wait, though the request has already been sent.
+        cancellationToken.ThrowIfCancellationRequested();
+        var responseMessage = await responseTask.ConfigureAwait(false);
 
         // FirstOrDefaultAsync yields null when the inner client's message stream completes before
         // any matching message arrives.
