@@ -13,6 +13,7 @@ namespace Xamarin.Messaging.Client
     using System.Net.Mqtt.Client;
     using System.Net.Mqtt.Packets;
     using System.Reactive.Linq;
+    using System.Reactive.Threading.Tasks;
     using System.Threading.Tasks;
     using Contracts.Messages;
     using Contracts.Topics;
@@ -146,6 +147,12 @@ namespace Xamarin.Messaging.Client
                 var will = new Will(MessagingConstants.LastWillTopic, QualityOfService.AtLeastOnce, false, lastWillMessage);
                 // When cleanSession is false, the broker may resume the earlier session kept for
                 // this client id.
+                if (this.client != null)
+                {
+                    this.client.Dispose();
+                    this.client = null;
+                }
+
                 await this.innerClient.ConnectAsync(this.credentials, will, cleanSession).ConfigureAwait(false);
                 // The messaging client is created only after the connect succeeds, so a failure
                 // leaves IsConnected false.
@@ -217,13 +224,15 @@ namespace Xamarin.Messaging.Client
                     // Detaching before DisconnectAsync stops OnClientClosed from reporting the
                     // close this method causes.
                     this.innerClient.Closed -= this.OnClientClosed;
-                    await this.innerClient.DisconnectAsync().ConfigureAwait(false);
-
-                    // We must give some time to the client to send the disconnect message.
-                    var closed = await Observable.FromEventPattern<ClosedEventArgs>(
+                    var closedTask = Observable.FromEventPattern<ClosedEventArgs>(
                             h => this.innerClient.Closed += h,
                             h => this.innerClient.Closed -= h)
                     .FirstOrDefaultAsync()
+                    .ToTask();
+                    await this.innerClient.DisconnectAsync().ConfigureAwait(false);
+
+                    // We must give some time to the client to send the disconnect message.
+                    var closed = await closedTask.ToObservable()
                     .Timeout(MessagingConstants.MessagingDisconnectTimeout);
 
                     // Reports a Closed reason with the broker's close message. If no Closed event
