@@ -172,7 +172,7 @@ namespace Xamarin.Messaging.Client
                 topic,
                 observable);
 
-            return new TopicReceiver<Exception>(topic, observable);
+            return new TopicReceiver<Exception>(topic, topicObservable);
         }
 
         /// <summary>
