@@ -74,7 +74,7 @@ namespace Xamarin.Messaging.Client
         protected override Boolean TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued)
         {
             // Try to run the task inline if possible
-            return Thread.CurrentThread.GetApartmentState() == ApartmentState.STA && this.TryExecuteTask(task);
+            return Thread.CurrentThread == this.thread && this.TryExecuteTask(task);
         }
 
         /// <summary>
