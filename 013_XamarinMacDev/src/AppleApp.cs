@@ -244,7 +244,7 @@ namespace Xamarin.MacDev {
 				if (Maps)
 					yield return AppleEntitlement.Maps;
 				if (PassBook)
-					yield return AppleEntitlement.Maps;
+					yield return AppleEntitlement.PassBook;
 				if (Push)
 					yield return AppleEntitlement.Push;
 				if (PersonalVPN)
@@ -280,7 +280,7 @@ namespace Xamarin.MacDev {
 				features.Add ("DataProtection=" + DataProtection);
 
 			return string.Format ("[App: Team={0}, Platform={1}, Identifier={2}, Name={3}, Prefix={4}, Features={5}]",
-				Team.Name, Platform, Identifier, Name, Prefix, string.Join (",", features));
+				Team != null ? Team.Name : null, Platform, Identifier, Name, Prefix, string.Join (",", features));
 		}
 
 		public static bool TryParse (PDictionary plist, AppleTeam team, out AppleApp app)
