@@ -62,9 +62,8 @@ namespace Xamarin.MacDev {
 		const string AppleDeveloperAuthUri = "https://idmsa.apple.com/IDMSWebAuth/clientDAW.cgi";
 
 		/// <summary>
-		/// The service key is cached in this file and read back on later sign-ins. WriteAllText
-		/// does not create the folders, so a missing Library/Xamarin folder surfaces as a write
-		/// failure.
+		/// The service key is cached in this file and read back on later sign-ins. A missing
+		/// Library/Xamarin folder is created before the write.
 		/// </summary>
 		readonly static string iTCServiceKeyFileName = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.Personal), "Library", "Xamarin", "itc_service_key.txt");
 
@@ -380,7 +379,7 @@ namespace Xamarin.MacDev {
 			ctx.CancelToken.ThrowIfCancellationRequested ();
 
 			// Initial login request and grabbing important cookies (myacct)
-			await Request (HttpMethod.Get, iTunesConnectWoaUri).ConfigureAwait (false);
+			(await Request (HttpMethod.Get, iTunesConnectWoaUri).ConfigureAwait (false)).Dispose ();
 
 			// With captcha: X-Apple-Auth-Attributes
 			// 401: not valid authorization (or empty)
@@ -388,24 +387,29 @@ namespace Xamarin.MacDev {
 			// 200 -> new cookies and redirects
 
 
-			if (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.Unauthorized)
+			if (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.Unauthorized) {
+				response.Dispose ();
 				throw new Exception ("Invalid combination of username and password.");
+			}
 
 			// wrong sa_auth: message: "Authentication required"
 			// 200 -> new cookies and redirects
-			if (response.StatusCode == HttpStatusCode.OK)
+			if (response.StatusCode == HttpStatusCode.OK) {
+				response.Dispose ();
 				return;
+			}
 			// 401 with X-Apple-Id-Session-Id and Set-Cookie headers (Stating that 2FA is enabled for the account!)
 			// Also "location" header with "https://idmsa.apple.com/appleauth/auth" if 2FA is enabled. 
 			// When you include scnt and the X-Apple-Id-Session-Id in the request headers you can get a list of trusted numbers from their servers.
 
 			if (response.Headers.TryGetValues ("Location", out var headerValues) && headerValues.Any ()) {
-				// Only a Location whose path is exactly "/auth" switches to two-step handling.
+				// Only a Location whose path is exactly "/appleauth/auth" switches to two-step handling.
 				// After that flow the method returns without checking the Set-Cookie header or the
 				// body.
 				var location = new Uri (headerValues.FirstOrDefault ());
-				if (location.LocalPath == "/auth") {
+				if (location.LocalPath == "/appleauth/auth") {
 					await HandleTwoStepAuth (ctx, response);
+					response.Dispose ();
 					return;
 				}
 			}
@@ -414,8 +418,10 @@ namespace Xamarin.MacDev {
 			// throw.
 			if (response.Headers.TryGetValues ("Set-Cookie", out headerValues) && headerValues.Any ()) {
 				string setCookieHeader = headerValues.FirstOrDefault ();
-				if (setCookieHeader.Contains ("itctx"))
+				if (setCookieHeader.Contains ("itctx")) {
+					response.Dispose ();
 					throw new Exception ("Looks like your Apple ID is not enabled for iTunes Connect, make sure you can login at https://itunesconnect.apple.com.");
+				}
 			}
 			
 			// The sign-in body is scanned as text. Any occurrence of invalid="true" is treated as
@@ -423,8 +429,10 @@ namespace Xamarin.MacDev {
 			using (var stream = await response.Content.ReadAsStreamAsync ().ConfigureAwait (false))
 			using (var streamReader = new StreamReader (stream)) {
 				string responseBody = streamReader.ReadToEnd ();
-				if (responseBody.Contains ("invalid=\"true\""))
+				if (responseBody.Contains ("invalid=\"true\"")) {
+					response.Dispose ();
 					throw new Exception ($"Invalid username and password combination. Used {ctx.UserName} as the username.");
+				}
 			}
 			
 			response.Dispose ();
@@ -579,11 +587,13 @@ namespace Xamarin.MacDev {
 				throw new Exception (string.Join ("\n", allCombinedErrors));
 			}
 
-			foreach (var warning in iTunesConnectResponse.Data.Warnings)
-				LoggingService.LogWarning (warning);
+			if (iTunesConnectResponse.Data.Warnings != null)
+				foreach (var warning in iTunesConnectResponse.Data.Warnings)
+					LoggingService.LogWarning (warning);
 
-			foreach (var info in iTunesConnectResponse.Data.Info)
-				LoggingService.LogInfo (info);
+			if (iTunesConnectResponse.Data.Info != null)
+				foreach (var info in iTunesConnectResponse.Data.Info)
+					LoggingService.LogInfo (info);
 		}
 
 		/// <summary>
@@ -618,13 +628,16 @@ namespace Xamarin.MacDev {
 			using (var streamReader = new StreamReader (stream)) {
 				string responseBody = streamReader.ReadToEnd ();
 				// The greedy ".*" captures up to the last quote on the matching line. A failed
-				// match gives an empty group value, which is cached and returned the same way.
+				// match gives an empty group value, which is returned but not cached.
 				var regex = new System.Text.RegularExpressions.Regex ("itcServiceKey = '(.*)'");
 				var match = regex.Match (responseBody);
 				serviceKey = match.Groups [1].Value;
 
 				try {
-					File.WriteAllText (iTCServiceKeyFileName, serviceKey);
+					if (!string.IsNullOrEmpty (serviceKey)) {
+						Directory.CreateDirectory (Path.GetDirectoryName (iTCServiceKeyFileName));
+						File.WriteAllText (iTCServiceKeyFileName, serviceKey);
+					}
 				} catch (Exception e) {
 					throw new Exception ($"Failed to write iTunes Connect service key. Reason: {e.Message}");
 				}
@@ -1158,7 +1171,7 @@ namespace Xamarin.MacDev {
 		{
 			// Deletes stored profiles of this team that no installed provisioning file accounts
 			// for. Installed files are matched to the team when their TeamIdentifierPrefix
-			// contains team.Id, and a stored profile survives only if its Id is among those files'
+			// contains team.Id, and a stored profile survives only if its Uuid is among those files'
 			// UUIDs.
 			var dbProfiles = DeveloperPortal.GetProvisioningProfiles (team);
 
@@ -1175,7 +1188,7 @@ namespace Xamarin.MacDev {
 			}
 
 			foreach (AppleProvisioningProfile profile in dbProfiles) {
-				if (!existingProfileIds.Contains (profile.Id))
+				if (!existingProfileIds.Contains (profile.Uuid))
 					DeveloperPortal.Delete (profile);
 			}
 		}
@@ -1861,8 +1874,10 @@ namespace Xamarin.MacDev {
 			}
 
 			var response = await Request (HttpMethod.Get, uri).ConfigureAwait (false);
-			if (!response.IsSuccessStatusCode)
+			if (!response.IsSuccessStatusCode) {
+				response.Dispose ();
 				throw new Exception ($"Failed to download certificate with ID: {certificateId}");
+			}
 
 			X509Certificate2 certificate;
 			using (var stream = await response.Content.ReadAsStreamAsync ().ConfigureAwait (false))
@@ -2512,7 +2527,7 @@ namespace Xamarin.MacDev {
 
                 // Only the first device in the returned list is used, even if the response holds
                 // several.
-                device = JsonConvert.DeserializeObject<List<AppleDevice>>(addedDevice.ToString())?.FirstOrDefault();
+                device = addedDevice == null ? null : JsonConvert.DeserializeObject<List<AppleDevice>>(addedDevice.ToString())?.FirstOrDefault();
 				if (device == null) {
 					// The first entry's validationUserMessage is added to the exception message,
 					// so the portal's reason reaches the user.

@@ -272,7 +272,7 @@ namespace DeveloperPortalStandIn
             var scnt = NewId(32);
             twoStep[sessionId] = (scnt, false);
             var answer = Answer.Json(new JsonObject { ["authType"] = "hsa2" }, 409);
-            answer.Headers.Add(("Location", "/auth"));
+            answer.Headers.Add(("Location", "https://idmsa.apple.com/appleauth/auth"));
             answer.Headers.Add(("X-Apple-ID-Session-Id", sessionId));
             answer.Headers.Add(("scnt", scnt));
             return answer;
