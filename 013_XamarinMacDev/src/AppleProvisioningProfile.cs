@@ -199,12 +199,12 @@ namespace Xamarin.MacDev
 
 		public override int GetHashCode ()
 		{
-			return PrimaryKey.GetHashCode ();
+			return Uuid != null ? Uuid.GetHashCode () : 0;
 		}
 
 		public override string ToString ()
 		{
-			return string.Format ("[ProvisioningProfile: App={0}, Team={1}, Name={2}, Platform={3}, Id={4}, Status={5}, Type={6}, Uuid={7}]", App.Identifier, Team.Name, Name, Platform, Id, RawStatus, RawType, Uuid);
+			return string.Format ("[ProvisioningProfile: App={0}, Team={1}, Name={2}, Platform={3}, Id={4}, Status={5}, Type={6}, Uuid={7}]", App?.Identifier, Team?.Name, Name, Platform, Id, RawStatus, RawType, Uuid);
 		}
 
 		public static bool TryParse (PDictionary plist, AppleTeam team, out AppleProvisioningProfile profile)
