@@ -250,7 +250,7 @@ namespace Xamarin.MacDev {
 
 		public static DTXMessage Create (string selector, string arg1)
 		{
-			return MessageWithSelector (new Selector ("willInstallWatchAppForCompanionIdentifier:"), arg1, IntPtr.Zero);
+			return MessageWithSelector (new Selector (selector), arg1, IntPtr.Zero);
 		}
 	}
 }
