@@ -75,7 +75,7 @@ namespace Xamarin.MacDev {
 			if (imported) {
 				// import existing database (if possible)
 				var major = version.Major;
-				var minor = version.MajorRevision;
+				var minor = version.Minor - 1;
 
 				// Walks older version folders from newest to oldest. For each major version, minor
 				// counts down to 0, then restarts at 10 with the next lower major, and the walk
@@ -269,6 +269,7 @@ namespace Xamarin.MacDev {
 		static bool Import (string path, string versionDir)
 		{
 			string tmpFile = Path.Combine (versionDir, "Developer Portal.import");
+			string point = null;
 			int count;
 
 			try {
@@ -295,7 +296,7 @@ namespace Xamarin.MacDev {
 
 					// Every insert into the live database shares this one savepoint, so a failure
 					// in any table undoes the whole import.
-					var point = sqlite.SaveTransactionPoint ();
+					point = sqlite.SaveTransactionPoint ();
 
 					// Developers and teams are imported first, because the remaining tables need
 					// their key maps for remapping.
@@ -363,14 +364,20 @@ namespace Xamarin.MacDev {
 
 					// Makes all the inserts since the savepoint permanent.
 					sqlite.Commit ();
+					point = null;
 				}
 
 				return true;
 			} catch (UnauthorizedAccessException) {
+				RollbackImport (point);
 			} catch (DirectoryNotFoundException) {
+				RollbackImport (point);
 			} catch (FileNotFoundException) {
+				RollbackImport (point);
 			} catch (SQLiteException) {
+				RollbackImport (point);
 			} catch (IOException) {
+				RollbackImport (point);
 			} finally {
 				// The temporary copy is deleted after success, after a failed table and after any
 				// caught exception.
@@ -380,6 +387,12 @@ namespace Xamarin.MacDev {
 
 			// Reached only when one of the listed exceptions was caught.
 			return false;
+		}
+
+		static void RollbackImport (string point)
+		{
+			if (point != null)
+				sqlite.RollbackTo (point);
 		}
 
 		/// <summary>
@@ -920,7 +933,7 @@ namespace Xamarin.MacDev {
 				return false;
 
 			lock (sqlite) {
-				return sqlite.Delete<AppleDatabaseInfo> (info.EntityType) > 0;
+				return sqlite.Delete<AppleDatabaseInfo> (info.PrimaryKey) > 0;
 			}
 		}
 
@@ -1693,9 +1706,9 @@ namespace Xamarin.MacDev {
 					return false;
 				}
 
-				// GetEntity inserts and caches a counter row named AppGroup the first time, if
+				// GetEntity inserts and caches a counter row named ApplicationGroup the first time, if
 				// none was loaded.
-				var entity = GetEntity ("AppGroup");
+				var entity = GetEntity ("ApplicationGroup");
 
 				entity.Max = group.PrimaryKey;
 
