@@ -32,7 +32,7 @@ namespace Xamarin.MacDev {
 		public static void Dump (object [] array, string property, int indent)
 		{
 			if (array == null) {
-				Console.Write ("{0}{1}: null", new string (' ', indent), property);
+				Console.WriteLine ("{0}{1}: null", new string (' ', indent), property);
 			} else {
 				Console.WriteLine ("{0}{1} ({2}):", new string (' ', indent), property, array.Length);
 				indent += 4;
