@@ -2,7 +2,7 @@
  * Talks to the device's debug server, using GDB remote serial protocol packets over a native
  * socket descriptor. It can launch, attach to, kill and detach from apps. For lldb sessions, the
  * debug server service is started on the device, and a loopback TCP port is bridged to it by two
- * pumping threads. An lldb command script that connects to that port is written to a fixed temp
+ * pumping threads. An lldb command script that connects to that port is written to a new temp
  * file, and the user is told to run it. The returned tasks complete when the port bridge ends.
  */
 using System;
@@ -27,11 +27,12 @@ namespace Xamarin.MacDev {
 		/// </summary>
 		protected int fd;
 		const string libSystemLibrary = "/usr/lib/libSystem.dylib";
+		const int EINTR = 4;
 
 		[DllImport (libSystemLibrary, EntryPoint = "send", CharSet = CharSet.Ansi)]
 		static extern int send (int fd, string buffer, int len, int flags);
 		
-		[DllImport (libSystemLibrary, EntryPoint = "send")]
+		[DllImport (libSystemLibrary, EntryPoint = "send", SetLastError = true)]
 		static extern int send (int fd, byte[] buffer, int len, int flags);
 		
 		[DllImport (libSystemLibrary, EntryPoint = "recv")]
@@ -97,9 +98,8 @@ namespace Xamarin.MacDev {
 					}
 					cmds.AppendLine ();
 				}
-				// The script path is the same on every call, so each session overwrites the
-				// previous script.
-				var fn = "/tmp/mtouch-lldb-prep-cmds";
+				// Each session writes its script to a new temporary file.
+				var fn = Path.GetTempFileName ();
 				File.WriteAllText (fn, cmds.ToString ());
 				Console.WriteLine ($"You must now execute:\nlldb -s " + fn);
 				// The task stays pending until one direction of the bridge stops, which happens
@@ -140,7 +140,7 @@ namespace Xamarin.MacDev {
 				cmds.AppendFormat ("script lldb.target.ConnectRemote(lldb.target.GetDebugger().GetListener(),mtouch_connect_url,None,error)\n");
 				cmds.AppendFormat ("attach {0}\n", pid);
 
-				var fn = "/tmp/mtouch-lldb-prep-cmds";
+				var fn = Path.GetTempFileName ();
 				File.WriteAllText (fn, cmds.ToString ());
 				Console.WriteLine ($"You must now execute:\nlldb -s " + fn);
 				await forwardTask;
@@ -164,6 +164,7 @@ namespace Xamarin.MacDev {
 			socket.Listen (10);
 			var acceptedEvent = new ManualResetEvent (false);
 			Socket acceptedSocket = null;
+			int pumps = 2;
 			Thread hostToDevice = new Thread (() => {
 				try {
 					acceptedSocket = socket.Accept ();
@@ -174,8 +175,15 @@ namespace Xamarin.MacDev {
 					while ((len = acceptedSocket.Receive (bytes)) > 0) {
 						var o = 0;
 						while (o < len) {
+							if (o > 0) {
+								Array.Copy (bytes, o, bytes, 0, len - o);
+								len -= o;
+								o = 0;
+							}
 							var sent = send (fd, bytes, len, 0);
 							if (sent == -1) {
+								if (Marshal.GetLastWin32Error () != EINTR)
+									return;
 								Console.WriteLine ("Interrupted. Trying to send again.");
 							} else
 								o += sent;
@@ -183,6 +191,11 @@ namespace Xamarin.MacDev {
 					}
 				} finally {
 					tcs.TrySetResult (true);
+					socket.Close ();
+					if (Interlocked.Decrement (ref pumps) == 0) {
+						acceptedSocket?.Close ();
+						acceptedEvent.Close ();
+					}
 				}
 			}) { IsBackground = true };
 			hostToDevice.Start ();
@@ -203,6 +216,10 @@ namespace Xamarin.MacDev {
 					}
 				} finally {
 					tcs.TrySetResult (true);
+					if (Interlocked.Decrement (ref pumps) == 0) {
+						acceptedSocket?.Close ();
+						acceptedEvent.Close ();
+					}
 				}
 			}) { IsBackground = true };
 			deviceToHost.Start ();
@@ -288,8 +305,8 @@ namespace Xamarin.MacDev {
 			fixed (byte *p = &bytes [0]) {
 				// The first single byte, the acknowledgement, is consumed and dropped before the
 				// reply is read.
-				while (recv (fd, p, 1, 0) == 0)
-					Thread.Yield ();
+				if (recv (fd, p, 1, 0) == 0)
+					throw new HostingException (1105, "Connection closed before a response was received");
 			}
 			
 			// The reply is read in 30-byte chunks until a read returns fewer bytes, so a reply
@@ -305,7 +322,7 @@ namespace Xamarin.MacDev {
 				if (read > 0)
 					result.Append (Encoding.UTF8.GetString (bytes, 0, read));
 			} while (read == bytes.Length);
-			if (result [0] != '$')
+			if (result.Length == 0 || result [0] != '$')
 				throw new HostingException (1105, "Unexpected response type");
 			var resultStr = result.ToString ();
 
@@ -323,7 +340,7 @@ namespace Xamarin.MacDev {
 		}
 
 		/// <summary>
-		/// Each UTF-16 code unit is written as lowercase hex without padding. For example, "ab"
+		/// Each UTF-8 byte is written as two lowercase hex digits. For example, "ab"
 		/// gives "6162".
 		/// </summary>
 		string HexEncode (string str)
@@ -331,8 +348,8 @@ namespace Xamarin.MacDev {
 			var sb = new StringBuilder (str.Length * 2);
 			var buffer = str;
 			
-			foreach (char b in buffer)
-				sb.Append (((int) b).ToString ("x"));
+			foreach (byte b in Encoding.UTF8.GetBytes (buffer))
+				sb.Append (b.ToString ("x2"));
 			
 			return sb.ToString ();
 		}
