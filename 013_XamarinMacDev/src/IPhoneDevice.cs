@@ -659,6 +659,7 @@ namespace Xamarin.MacDev
 					r.Complete ();
 					return;
 				}
+				r.CompleteWithError (new OperationCanceledException (r.CancellationToken));
 			} catch (Exception e) {
 				r.CompleteWithError(e);
 			}
@@ -804,6 +805,7 @@ namespace Xamarin.MacDev
 			Token.FetchApplications ();
 
 			var array  = (NSSet)observer.WaitForValueChange (TimeSpan.FromSeconds (15));
+			Token.RemoveObserver (observer, (NSString)property);
 			var result = new List<IPhoneDeviceApplication> ();
 
 			if (array != null) {
