@@ -71,6 +71,7 @@ namespace Xamarin.MacDev
 					// ptr receives the native reply dictionary, which carries the icon under the
 					// pngData key.
 					DTDeviceKit.DTDKServiceConnectionReceiveMessage (value.Handle, ref ptr, IntPtr.Zero, IntPtr.Zero);
+					try {
 										
 					using (var nsd = Runtime.GetNSObject<NSDictionary> (ptr)) {
 						using (var data = (NSData)nsd [new NSString ("pngData")]) {
@@ -85,9 +86,11 @@ namespace Xamarin.MacDev
 						}
 					}			
 					
+					} finally {
 					// The service connection is invalidated after every fetch; a later read uses
 					// the cached bytes instead.
 					MobileDevice.AMDServiceConnectionInvalidate (value.Handle);
+					}
 				}
 				return png_icon;
 			}
