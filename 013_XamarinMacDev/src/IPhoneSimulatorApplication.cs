@@ -163,8 +163,10 @@ namespace Xamarin.MacDev
 			LoggingService.LogInfo ("Launching simulator application '{0}'", simulatorBundleId);
 
 			var app = NSWorkspace.SharedWorkspace.LaunchApplication (url, NSWorkspaceLaunchOptions.Default, configuration, error);
-			if (app == null)
+			if (app == null) {
+				NSWorkspace.SharedWorkspace.NotificationCenter.RemoveObserver (launchObserver);
 				throw new HostingException (18, "Could not launch the simulator application: {0}", error == null ? "unknown" : error.ToString ());
+			}
 
 			// There is no timeout here; the await lasts until a matching launch notification
 			// arrives.
