@@ -96,11 +96,14 @@ namespace Xamarin.MacDev {
 				return "com.apple.CoreSimulator.SimDeviceType.iPad-Air-2";
 			case IPhoneSimulatorType.IPadPro:
 				return "com.apple.CoreSimulator.SimDeviceType.iPad-Pro";
-			// AppleTV1080p has a case here, but the two watch sizes do not, so they fall to the
-			// default branch and give null, although ToDeviceString handles them.
+			// AppleTV1080p and the two watch sizes have cases here, matching ToDeviceString.
+			case IPhoneSimulatorType.AppleWatch38mm:
+				return "com.apple.CoreSimulator.SimDeviceType.Apple-Watch-38mm";
+			case IPhoneSimulatorType.AppleWatch42mm:
+				return "com.apple.CoreSimulator.SimDeviceType.Apple-Watch-42mm";
 			case IPhoneSimulatorType.AppleTV1080p:
 				return "com.apple.CoreSimulator.SimDeviceType.Apple-TV-1080p";
-			// Unlisted values, including AppleWatch38mm and AppleWatch42mm, return null.
+			// Unlisted values return null.
 			default:
 				return null;
 			}
