@@ -788,9 +788,9 @@ namespace Xamarin.MacDev {
 					return;
 				// The app identifier is used as a regular expression, and "*" becomes ".+". For
 				// example, identifier "*" with bundleId "com.a.b" matches and the profile is kept,
-				// while an empty bundleId fails ".+" and drops it. The match is unanchored and "."
-				// matches any character, so identifier "com.a" also matches "com.a.b".
-				string pattern = profile.App.Identifier == "*" ? ".+" : profile.App.Identifier;
+				// while an empty bundleId fails ".+" and drops it. Other identifiers are matched
+				// literally against the whole bundleId, with a "*" matching any run of characters.
+				string pattern = "^" + (profile.App.Identifier == "*" ? ".+" : Regex.Escape (profile.App.Identifier).Replace ("\\*", ".*")) + "$";
 				var r = new Regex(pattern);
 				var m = r.Match(bundleId);
 				// A successful match has one capture and a failed one has none, so this tests
