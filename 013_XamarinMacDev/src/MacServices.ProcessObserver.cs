@@ -96,7 +96,7 @@ namespace Xamarin.MacDev {
 				if (Config != null)
 					Config.OnLaunched ((string) (NSString) obj, pid);
 
-				if (Config.WaitForNativeDebugger) {
+				if (Config != null && Config.WaitForNativeDebugger) {
 					// When WatchDevice is an IPhoneDevice the attach targets it; otherwise Device
 					// is cast and used, with the last argument false.
 					if (Config.WatchDevice is IPhoneDevice) {
