@@ -17,6 +17,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
@@ -675,7 +676,9 @@ namespace Xamarin.MacDev {
 		public static void LaunchApplicationInSimulator (IPhoneLaunchConfiguration cfg)
 		{
 			var stopped = new ManualResetEvent (false);
+			Exception failure = null;
 			InvokeOnRunLoop (async delegate {
+			try {
 				await DisableSimulatorWatchdogsAsync ((SimDevice) cfg.Device);
 
 				await IPhoneSimulatorApplication.LaunchAsync ((SimDevice) cfg.Device);
@@ -707,6 +710,11 @@ namespace Xamarin.MacDev {
 				cfg.OnExited (null);
 
 				stopped.Set ();
+			} catch (Exception e) {
+				failure = e;
+			} finally {
+				stopped.Set ();
+			}
 			});
 
 			while (!stopped.WaitOne (0)) {
@@ -714,6 +722,8 @@ namespace Xamarin.MacDev {
 			}
 
 			stopped.Dispose ();
+			if (failure != null)
+				ExceptionDispatchInfo.Capture (failure).Throw ();
 		}
 
 		/// <summary>
@@ -906,7 +916,11 @@ namespace Xamarin.MacDev {
 				// after the kill request completes.
 				EventHandler onExited = async (object sender, EventArgs ea) =>
 				{
-					await MacServices.KillWatchAppAsync (cfg.Device.GetContainerDevice (), cfg.AppBundle);
+					try {
+						await MacServices.KillWatchAppAsync (cfg.Device.GetContainerDevice (), cfg.AppBundle);
+					} catch (Exception e) {
+						LoggingService.LogError ("Could not kill the watch app: {0}", e);
+					}
 					exited.Set ();
 				};
 				cfg.Exited += onExited;
