@@ -144,11 +144,9 @@ namespace Xamarin.MacDev
 		{
 			if (session == null)
 				throw new ArgumentNullException ("session");
-			// Both arguments must be non-null, so a nil error cannot be forwarded even for a
+			// The session must be non-null; a nil error is forwarded as a nil handle for a
 			// session that ended normally.
-			if (error == null)
-				throw new ArgumentNullException ("error");
-			Messaging.void_objc_msgSend_IntPtr_IntPtr (this.Handle, Selector.GetHandle ("session:didEndWithError:"), session.Handle, error.Handle);
+			Messaging.void_objc_msgSend_IntPtr_IntPtr (this.Handle, Selector.GetHandle ("session:didEndWithError:"), session.Handle, error == null ? IntPtr.Zero : error.Handle);
 		}
 
 		[Export ("session:didStart:withError:")]
@@ -156,11 +154,9 @@ namespace Xamarin.MacDev
 		{
 			if (session == null)
 				throw new ArgumentNullException ("session");
-			if (error == null)
-				throw new ArgumentNullException ("error");
 			// The started flag is passed as the native BOOL argument between the session and error
 			// handles.
-			Messaging.void_objc_msgSend_IntPtr_bool_IntPtr (this.Handle, Selector.GetHandle ("session:didStart:withError:"), session.Handle, started, error.Handle);
+			Messaging.void_objc_msgSend_IntPtr_bool_IntPtr (this.Handle, Selector.GetHandle ("session:didStart:withError:"), session.Handle, started, error == null ? IntPtr.Zero : error.Handle);
 		}
 	}
 }
