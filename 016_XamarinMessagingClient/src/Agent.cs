@@ -166,9 +166,24 @@ namespace Xamarin.Messaging.Client
             SendLogFileMessages();
 
             // With the default HandleInitializationErrorAsync the first captured error is rethrown
-            // here, so IsRunning stays false although the agent is connected and its handlers are
-            // registered.
-            await HandleInitializationErrorsAsync(initializationErrors).ConfigureAwait(false);
+            // here, so IsRunning stays false and the handlers and connection are released before
+            // the error propagates.
+            try
+            {
+                await HandleInitializationErrorsAsync(initializationErrors).ConfigureAwait(false);
+            }
+            catch
+            {
+                messageHandlerManager?.Dispose();
+                messageHandlerManager = null;
+                if (connection != null)
+                {
+                    connection.Disconnected -= OnConnectionDisconnected;
+                    await connection.DisconnectAsync().ConfigureAwait(false);
+                    connection = null;
+                }
+                throw;
+            }
 
             IsRunning = true;
         }
