@@ -16,6 +16,7 @@ namespace Xamarin.Messaging.Client
 	{
 		static readonly ITracer tracer = Tracer.Get<AgentMonitor>();
 		readonly CancellationTokenSource cancellationSource;
+		readonly object subscriptionGate = new object();
 
 		Task agentDisconnectionTask;
 		IDisposable agentDisconnectionSubscription;
@@ -42,12 +43,15 @@ namespace Xamarin.Messaging.Client
 
 			if (disposing)
 			{
-				agentDisconnectionSubscription?.Dispose();
-				agentDisconnectionSubscription = null;
-				agentDisconnectionTask?.Dispose();
+				lock (subscriptionGate)
+				{
+					agentDisconnectionSubscription?.Dispose();
+					agentDisconnectionSubscription = null;
+					disposed = true;
+				}
+				if (agentDisconnectionTask != null && agentDisconnectionTask.IsCompleted)
+					agentDisconnectionTask.Dispose();
 				agentDisconnectionTask = null;
-
-				disposed = true;
 			}
 		}
 
@@ -68,11 +72,18 @@ namespace Xamarin.Messaging.Client
 			try
 			{
 				var stream = await client.Receiver.GetMessageReceiverAsync<string>(MessagingContext.LastWillTopic).ConfigureAwait(false);
-				agentDisconnectionSubscription = stream.Stream.Where(w => w.Contains(info.ClientId)).Subscribe(w =>
+				var subscription = stream.Stream.Where(w => w.Contains(info.ClientId)).Subscribe(w =>
 				{
 					tracer.Warn(w);
 					cancellationSource.Cancel();
 				});
+				lock (subscriptionGate)
+				{
+					if (disposed)
+						subscription.Dispose();
+					else
+						agentDisconnectionSubscription = subscription;
+				}
 			}
 			catch (Exception exception)
 			{
