@@ -26,6 +26,11 @@ namespace Xamarin.Messaging.Client
             InnerListener.Close();
         }
 
+        public override void Flush()
+        {
+            InnerListener.Flush();
+        }
+
         public override bool IsThreadSafe
         {
             get { return InnerListener.IsThreadSafe; }
