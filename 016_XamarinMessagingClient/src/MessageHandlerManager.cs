@@ -94,9 +94,9 @@ namespace Xamarin.Messaging.Client
         {
             // Find all the handler types in the assembly
             bool result = true;
-            // Any type assignable to the non-generic IRequestHandler is taken, whatever its
+            // Any concrete type assignable to the non-generic IRequestHandler is taken, whatever its
             // generic shape; each one is then instantiated and routed below.
-            IEnumerable<Type> handlerTypes = assembly.GetTypes().Where(type => typeof(IRequestHandler).IsAssignableFrom(type));
+            IEnumerable<Type> handlerTypes = assembly.GetTypes().Where(type => !type.IsAbstract && typeof(IRequestHandler).IsAssignableFrom(type));
             foreach (Type type in handlerTypes)
             {
                 // Find the message and result type arguments by inspecting the generic base type
@@ -124,7 +124,7 @@ namespace Xamarin.Messaging.Client
                 object handler = CreateHandler(type);
                 // Invoke returns the generic overload's Task<bool> as object, so it is cast back
                 // before it is awaited.
-                result = result && await ((Task<bool>)registerMethod.Invoke(this, new[] { handler })).ConfigureAwait(false);
+                result = await ((Task<bool>)registerMethod.Invoke(this, new[] { handler })).ConfigureAwait(false) && result;
             }
 
             return result;
@@ -243,12 +243,13 @@ namespace Xamarin.Messaging.Client
             // result once the handler completes.
             tracer.Verbose(Resources.MessageHandlerManager_RegisteringMessageHandler, messageHandler.GetType().FullName);
 
+            IDisposable messageSubscription = null;
             try
             {
                 // Create a subscription for this topic and attach to the rx stream
                 ITopicReceiver<TMessage> receiver = await client.Receiver.GetMessageReceiverAsync<TMessage>()
                                                                                    .ConfigureAwait(false);
-                IDisposable messageSubscription = receiver.Stream.Subscribe(
+                messageSubscription = receiver.Stream.Subscribe(
                     async message =>
                     {
                         try
@@ -301,6 +302,7 @@ namespace Xamarin.Messaging.Client
             }
             catch (Exception ex)
             {
+                if (messageSubscription != null) messageSubscription.Dispose();
                 tracer.Error(ex, Resources.MessageHandlerManager_Register_Error, typeof(TMessage));
                 return false;
             }
