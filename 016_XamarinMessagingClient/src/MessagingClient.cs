@@ -296,25 +296,26 @@ namespace Xamarin.Messaging.Client
                 this.UpdateStatus(message, MessageStatus.Sent);
                 var mqttMessage = builder.GetMessage();
                 tracer.Verbose(Properties.Resources.MessagingClient_SendingRequest, typeof(TRequest).FullName, mqttMessage.Topic);
-                // The request goes out with the caller's QoS and retain flag; the response wait is
-                // set up only after this completes.
-                await this.innerClient.PublishAsync(mqttMessage, priority.AsQualityOfService(), retain).ConfigureAwait(false);
                 // Both topics are derived from the evaluated request topic and this client's Id,
                 // the same inputs the replier uses to choose where to answer.
                 var responseTopic = this.GetResponseTopic(evaluatedTopic);
                 var errorTopic = this.GetErrorTopic(evaluatedTopic);
-                // A second cancellation check after publishing avoids building and subscribing the
-                // response wait when the caller has already given up.
-                cancellationToken.ThrowIfCancellationRequested();
                 // ToTask ties the wait to the token, so cancelling it faults the task with an
                 // OperationCanceledException that the cancel catch block handles; a Timeout from
                 // the observable raises TimeoutException, which falls through to the last catch
                 // block and arrives wrapped in a MessagingException.
-                var responseMessage = await this.GetResponseObservable(
+                var responseTask = this.GetResponseObservable(
                     correlationId,
                     timeoutSecs,
                     responseTopic,
-                    errorTopic).ToTask(cancellationToken).ConfigureAwait(false);
+                    errorTopic).ToTask(cancellationToken);
+                // The request goes out with the caller's QoS and retain flag; the response wait is
+                // already listening, so a fast reply is not missed.
+                await this.innerClient.PublishAsync(mqttMessage, priority.AsQualityOfService(), retain).ConfigureAwait(false);
+                // A second cancellation check after publishing avoids waiting for the response
+                // when the caller has already given up.
+                cancellationToken.ThrowIfCancellationRequested();
+                var responseMessage = await responseTask.ConfigureAwait(false);
                 // FirstOrDefaultAsync yields null when the message stream completes without a
                 // matching message, which happens when the inner client's stream ends, so it is
                 // reported as a disconnection.
