@@ -148,7 +148,7 @@ namespace Xamarin.Messaging.Client
                                                .Where(e => e != null);
 
             var topicObservable = new TopicObservable<Exception>(innerClient, topic, stream);
-            return new TopicReceiver<Exception>(topic, stream);
+            return new TopicReceiver<Exception>(topic, topicObservable);
         }
 
         public Task<ITopicReceiver<Exception>> GetExceptionReceiverAsync()
