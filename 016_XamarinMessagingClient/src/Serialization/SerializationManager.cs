@@ -55,7 +55,7 @@ namespace Xamarin.Messaging.Client.Serialization
 		/// <param name="serializer">The serializer to use for a type.</param>
 		public void Register(Type type, IMessagingSerializer serializer)
 		{
-			if (extraSerializers.Select(x => x.Key).Any(k => k.IsAssignableFrom(type)))
+			if (extraSerializers.Select(x => x.Key).Any(k => k == type))
 				return;
 
 			extraSerializers.TryAdd(type, serializer);
@@ -78,6 +78,13 @@ namespace Xamarin.Messaging.Client.Serialization
 		/// <returns>Serializer to use for this type.</returns>
 		public IMessagingSerializer GetSerializer(Type type)
 		{
+			for (var t = type; t != null; t = t.BaseType)
+			{
+				IMessagingSerializer exact;
+				if (extraSerializers.TryGetValue(t, out exact))
+					return exact;
+			}
+
 			var candidate = extraSerializers.Where(x => x.Key.IsAssignableFrom(type))
 				.Select(x => x.Value)
 				.FirstOrDefault();
