@@ -58,7 +58,7 @@ namespace Xamarin.Messaging.Client
 		/// <inheritdoc/>
 		protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued)
 		{
-			return (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA) && TryExecuteTask(task);
+			return (Thread.CurrentThread == thread) && TryExecuteTask(task);
 		}
 
 		/// <inheritdoc/>
