@@ -134,7 +134,7 @@ namespace Xamarin.Messaging.Ssh
 
 				// A non-numeric port such as "host:ssh" fails TryParse and falls through to the
 				// default.
-				if (int.TryParse (portToken, out port)) {
+				if (int.TryParse (portToken, out port) && port >= IPEndPoint.MinPort && port <= IPEndPoint.MaxPort) {
 					return port;
 				}
 			}
