@@ -57,7 +57,7 @@ namespace Xamarin.Messaging.Ssh
 
         /// <summary>
         /// Errors raised here, such as failing to read the home directory, are logged with the app
-        /// name and rethrown; failures inside the stream upload come back as false instead.
+        /// name and rethrown; a false result from the stream upload is raised as an error too.
         /// </summary>
         public async Task UploadFileAsync(Stream stream, string appName, string sessionId, string path, bool useCache = true)
         {
@@ -65,7 +65,11 @@ namespace Xamarin.Messaging.Ssh
             {
                 var serverHomePath = await GetServerHomeDirectoryAsync().ConfigureAwait(false);
                 var serverPath = PlatformPath.GetServerBuildPath(serverHomePath, appName, sessionId, path);
-                await UploadFileAsync(stream, serverPath, useCache: useCache).ConfigureAwait(false);
+                var uploaded = await UploadFileAsync(stream, serverPath, useCache: useCache).ConfigureAwait(false);
+                if (!uploaded)
+                {
+                    throw new InvalidOperationException(string.Format(Resources.MessagingFileManager_Upload_Error, serverPath));
+                }
             }
             catch (Exception ex)
             {
