@@ -62,10 +62,12 @@ namespace Xamarin.Messaging.Ssh
         public void Download(string filename, Stream destination)
         {
             CheckDisposed();
+            var start = destination?.CanSeek == true ? destination.Position : 0;
             Execute(
                 () =>
                 {
                     tracer.Verbose(Resources.MessagingScpClient_Downloading, filename);
+                    if (destination?.CanSeek == true) destination.Position = start;
                     innerClient.Download(filename, destination);
                 });
         }
@@ -95,9 +97,11 @@ namespace Xamarin.Messaging.Ssh
         public void Upload(Stream source, string path)
         {
             CheckDisposed();
+            var start = source?.CanSeek == true ? source.Position : 0;
             Execute(() =>
             {
                 tracer.Verbose(Resources.MessagingScpClient_Uploading, path);
+                if (source?.CanSeek == true) source.Position = start;
                 innerClient.Upload(source, path);
             });
         }
@@ -183,9 +187,16 @@ namespace Xamarin.Messaging.Ssh
             // still be replaced.
             try
             {
-                innerClient?.Disconnect();
-                innerClient?.Dispose();
-                innerClient = null;
+                try
+                {
+                    innerClient?.Disconnect();
+                }
+                finally
+                {
+                    var client = innerClient;
+                    innerClient = null;
+                    client?.Dispose();
+                }
             }
             catch (Exception ex)
             {
