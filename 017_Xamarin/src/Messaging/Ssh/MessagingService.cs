@@ -351,12 +351,17 @@ namespace Xamarin.Messaging.Ssh
                             var sshConnection = new SshMessagingConnection(hostToConnect, endpointToConnect.Port, user, port, passwordProvider);
                             sshConnection.ConnectSsh();
 
-                            var sshKeyGenerator = new SshKeysGenerator(sshConnection, sshInformationProvider);
-                            await sshKeyGenerator.GenerateSshKeysAsync().ConfigureAwait(false);
-
-                            // The temporary connection is closed only after key generation has
-                            // completed over it.
-                            await sshConnection.DisconnectAsync().ConfigureAwait(false);
+                            try
+                            {
+                                var sshKeyGenerator = new SshKeysGenerator(sshConnection, sshInformationProvider);
+                                await sshKeyGenerator.GenerateSshKeysAsync().ConfigureAwait(false);
+                            }
+                            finally
+                            {
+                                // The temporary connection is closed once key generation over it
+                                // has ended, whether or not it succeeded.
+                                await sshConnection.DisconnectAsync().ConfigureAwait(false);
+                            }
                         }
                         catch (SshAuthenticationException ex)
                         {
@@ -608,7 +613,13 @@ namespace Xamarin.Messaging.Ssh
                 {
                     // Every other failure, including cancellation inside the try, disconnects and
                     // returns the captured exception as ErrorInfo instead of throwing it.
-                    await DisconnectAsync().ConfigureAwait(false);
+                    if (IsConnected)
+                    {
+                        await connection.DisconnectAsync().ConfigureAwait(false);
+
+                        messageHandlerManager?.Dispose();
+                        messageHandlerManager = null;
+                    }
 
                     return new ConnectionResult
                            {
