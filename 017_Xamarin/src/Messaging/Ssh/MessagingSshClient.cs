@@ -22,6 +22,7 @@ namespace Xamarin.Messaging.Ssh
         /// is reported once rather than on every later tick.
         /// </summary>
         private bool latestState;
+        private readonly object stateLock = new object();
         private IDisposable disconnectSubscription;
 
         public event EventHandler<SshDisconnectReason> Disconnected;
@@ -42,7 +43,10 @@ namespace Xamarin.Messaging.Ssh
         {
             base.OnDisconnected();
 
-            latestState = false;
+            lock (stateLock)
+            {
+                latestState = false;
+            }
 
             Disconnected?.Invoke(this, SshDisconnectReason.Disconnection);
         }
@@ -74,7 +78,13 @@ namespace Xamarin.Messaging.Ssh
                     {
                         if (IsConnected)
                         {
-                            latestState = true;
+                            lock (stateLock)
+                            {
+                                if (IsConnected)
+                                {
+                                    latestState = true;
+                                }
+                            }
                         }
                         else if (latestState)
                         {
