@@ -41,7 +41,7 @@ namespace Xamarin.Messaging.Ssh
         /// <summary>
         /// A nonzero Port in the settings is returned without any check. Otherwise a random port is
         /// drawn from MinPortRange up to but not including MaxPortRange. The draw repeats until no
-        /// active IPv4 TCP connection uses that port as its local port.
+        /// active IPv4 TCP connection or listener uses that port as its local port.
         /// </summary>
         public static int GetAvailablePort(ConnectionSettings settings)
         {
@@ -50,7 +50,11 @@ namespace Xamarin.Messaging.Ssh
                 return settings.Port;
             }
 
-            var port = random.Next(settings.MinPortRange, settings.MaxPortRange);
+            int port;
+            lock (random)
+            {
+                port = random.Next(settings.MinPortRange, settings.MaxPortRange);
+            }
             if (!IsPortAvailable(port))
             {
                 port = GetAvailablePort(settings);
@@ -112,7 +116,22 @@ namespace Xamarin.Messaging.Ssh
             // call must come before Start.
             connection?.SshClient?.AddForwardedPort(portForwarding);
 
-            portForwarding.Start();
+            try
+            {
+                portForwarding.Start();
+            }
+            catch
+            {
+                ForwardedPort tracked;
+                var ports = type == ForwardedPortType.Local ? localPorts : remotePorts;
+                if (ports.TryGetValue(boundPort, out tracked) && tracked == portForwarding)
+                {
+                    ports.TryRemove(boundPort, out tracked);
+                }
+
+                connection?.SshClient?.RemoveForwardedPort(portForwarding);
+                throw;
+            }
         }
 
         public void StopForwardedPort(int port, ForwardedPortType type = ForwardedPortType.Local)
@@ -141,9 +160,14 @@ namespace Xamarin.Messaging.Ssh
                 return;
             }
 
-            portForwarding.Stop();
-
-            connection?.SshClient?.RemoveForwardedPort(portForwarding);
+            try
+            {
+                portForwarding.Stop();
+            }
+            finally
+            {
+                connection?.SshClient?.RemoveForwardedPort(portForwarding);
+            }
         }
 
         public void Dispose()
@@ -172,7 +196,14 @@ namespace Xamarin.Messaging.Ssh
             {
                 try
                 {
-                    portForwarding.Stop();
+                    try
+                    {
+                        portForwarding.Stop();
+                    }
+                    finally
+                    {
+                        connection?.SshClient?.RemoveForwardedPort(portForwarding);
+                    }
                 }
                 catch
                 {
@@ -183,7 +214,14 @@ namespace Xamarin.Messaging.Ssh
             {
                 try
                 {
-                    portForwarding.Stop();
+                    try
+                    {
+                        portForwarding.Stop();
+                    }
+                    finally
+                    {
+                        connection?.SshClient?.RemoveForwardedPort(portForwarding);
+                    }
                 }
                 catch
                 {
@@ -209,8 +247,12 @@ namespace Xamarin.Messaging.Ssh
             var properties = IPGlobalProperties.GetIPGlobalProperties();
             var connections = properties.GetActiveTcpConnections();
 
+            var listeners = properties.GetActiveTcpListeners();
+
             return !connections.Any(p => p.LocalEndPoint.AddressFamily == AddressFamily.InterNetwork
-                                      && p.LocalEndPoint.Port == port);
+                                      && p.LocalEndPoint.Port == port)
+                && !listeners.Any(l => l.AddressFamily == AddressFamily.InterNetwork
+                                    && l.Port == port);
         }
     }
 }
