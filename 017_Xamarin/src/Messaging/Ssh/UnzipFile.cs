@@ -82,7 +82,13 @@ namespace Xamarin.Messaging.Ssh
                 return;
             }
 
-            string entryFileName = Path.Combine(baseDirectory, entry.FileName);
+            string entryFileName = Path.GetFullPath(Path.Combine(baseDirectory, entry.FileName));
+            string fullBaseDirectory = Path.GetFullPath(baseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+
+            if (!entryFileName.StartsWith(fullBaseDirectory, StringComparison.Ordinal))
+            {
+                throw new InvalidOperationException("Zip entry '" + entry.FileName + "' is outside the target directory.");
+            }
 
             if (entry.IsDirectory)
             {
