@@ -25,9 +25,9 @@ namespace Xamarin.Messaging.Ssh
 			Downloaded = args.Downloaded;
 
 			// Casting Size to double avoids integer division, which would give 0 until the end.
-			// For example, 512 of 2048 bytes gives 0.25 * 100 = 25. With Size 0 the division
-			// yields NaN or infinity rather than throwing.
-			Progress = Downloaded / (double)Size * 100;
+			// For example, 512 of 2048 bytes gives 0.25 * 100 = 25. An empty file counts as
+			// fully downloaded.
+			Progress = Size == 0 ? 100 : Downloaded / (double)Size * 100;
 		}
 
 		/// <summary>

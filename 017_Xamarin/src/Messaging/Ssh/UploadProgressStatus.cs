@@ -13,7 +13,7 @@ namespace Xamarin.Messaging.Ssh
             Filename = args.Filename;
             Size = args.Size;
             Uploaded = args.Uploaded;
-            Progress = (double)Uploaded / Size * 100;
+            Progress = Size == 0 ? 100 : (double)Uploaded / Size * 100;
         }
 
         public string Filename { get; set; }
