@@ -101,7 +101,7 @@ namespace Xamarin.DataEngine.Windows.Views.Charts {
 
                 TopMargin = topMargin;
                 DefaultHeight = defaultHeight;
-                IsNonContinuous = isContinuous;
+                IsNonContinuous = !isContinuous;
                 Shrink = shrink;
 
                 Description = description;
