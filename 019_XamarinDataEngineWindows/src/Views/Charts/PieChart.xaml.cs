@@ -154,8 +154,8 @@ namespace Xamarin.DataEngine.Windows.Views.Charts
 			var slices = Model.ChartSeries[0].PlotSlices(center.X, center.Y);
             foreach (var pieSlice in slices)
             {
-                // Colours are taken from the palette in slice order, one entry per slice.
-                AddSlice(pieSlice, radius, pieSlice.ID == sliceSelected, ColorPalette[palleteIndex]);
+                // Colours are taken from the palette in slice order, starting again from the first entry when the slices outnumber them.
+                AddSlice(pieSlice, radius, pieSlice.ID == sliceSelected, ColorPalette[palleteIndex % ColorPalette.Count]);
 
                 palleteIndex++;
             }
