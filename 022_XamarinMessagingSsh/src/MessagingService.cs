@@ -395,15 +395,26 @@ namespace Xamarin.Messaging.Ssh
 					// Create the connection.
 					SshMessagingConnection connection = new SshMessagingConnection (hostToConnect, endpointToConnect.Port, user, port, passwordProvider);
 
-					// Connect with SSH.
-					connection.ConnectSsh (false);
+					try
+					{
+						// Connect with SSH.
+						connection.ConnectSsh (false);
 
-					// Generate the SSh keys.
-					SshKeysGenerator sshKeysGenerator = new SshKeysGenerator (connection, sshInformationProvider);
-					await sshKeysGenerator.GenerateSshKeysAsync ().ConfigureAwait (false);
+						// Generate the SSh keys.
+						SshKeysGenerator sshKeysGenerator = new SshKeysGenerator (connection, sshInformationProvider);
+						await sshKeysGenerator.GenerateSshKeysAsync ().ConfigureAwait (false);
 
-					// Disconnect.
-					await connection.DisconnectAsync ().ConfigureAwait (false);
+						// Disconnect.
+						await connection.DisconnectAsync ().ConfigureAwait (false);
+					}
+					catch
+					{
+						if (connection.IsConnected)
+						{
+							await connection.DisconnectAsync ().ConfigureAwait (false);
+						}
+						throw;
+					}
 				}
 				catch (SshAuthenticationException exception)
 				{
@@ -1052,6 +1063,7 @@ namespace Xamarin.Messaging.Ssh
 			this.reconectEnabled = true;
 			// The manager is bound to this connection's client; each remembered handler is
 			// registered on it, and failures are only traced.
+			this.messageHandlerManager?.Dispose ();
 			this.messageHandlerManager = new MessageHandlerManager (this.MessagingClient, this.TopicGenerator);
 			foreach (IRequestHandler requestHandler in this.requestHandlers)
 			{

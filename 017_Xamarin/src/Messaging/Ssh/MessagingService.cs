@@ -564,6 +564,7 @@ namespace Xamarin.Messaging.Ssh
 
                             // Each successful connect gets a fresh manager bound to the new
                             // client, and every stored handler is registered on it in list order.
+                            messageHandlerManager?.Dispose();
                             messageHandlerManager = new MessageHandlerManager(MessagingClient, TopicGenerator);
 
                             foreach (var handler in requestHandlers)
