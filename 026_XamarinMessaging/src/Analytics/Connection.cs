@@ -80,7 +80,7 @@ namespace Xamarin.Messaging.Analytics
 		{
 			timer.Stop();
 			analyticsEvent?.AddData($"{MessagingAnalytics.GetNamespace(connectionId)}.Succeeded", true);
-			analyticsEvent?.AddData($"{MessagingAnalytics.GetNamespace(connectionId)}.TimeEllapsedSeconds", timer.Elapsed.Seconds);
+			analyticsEvent?.AddData($"{MessagingAnalytics.GetNamespace(connectionId)}.TimeEllapsedSeconds", (int)timer.Elapsed.TotalSeconds);
 		}
 
 		internal void End(IEventStream eventStream)
