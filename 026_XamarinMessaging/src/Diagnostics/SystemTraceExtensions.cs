@@ -40,12 +40,12 @@ namespace Xamarin.Messaging.Diagnostics
 
 		public static void SystemError(this ITracer tracer, Exception exception, object message)
 		{
-			tracer.Error(MessagePrefix + message);
+			tracer.Error(MessagePrefix + "{0}{1}{2}", message, Environment.NewLine, exception);
 		}
 
 		public static void SystemError(this ITracer tracer, Exception exception, string format, params object[] args)
 		{
-			tracer.Error(MessagePrefix + format, args);
+			tracer.Error(MessagePrefix + "{0}{1}{2}", string.Format(format, args), Environment.NewLine, exception);
 		}
 
 		public static void SystemWarn(this ITracer tracer, object message)
@@ -60,12 +60,12 @@ namespace Xamarin.Messaging.Diagnostics
 
 		public static void SystemWarn(this ITracer tracer, Exception exception, object message)
 		{
-			tracer.Warn(MessagePrefix + message);
+			tracer.Warn(MessagePrefix + "{0}{1}{2}", message, Environment.NewLine, exception);
 		}
 
 		public static void SystemWarn(this ITracer tracer, Exception exception, string format, params object[] args)
 		{
-			tracer.Warn(MessagePrefix + format, args);
+			tracer.Warn(MessagePrefix + "{0}{1}{2}", string.Format(format, args), Environment.NewLine, exception);
 		}
 
 		public static void SystemInfo(this ITracer tracer, object message)
@@ -80,12 +80,12 @@ namespace Xamarin.Messaging.Diagnostics
 
 		public static void SystemInfo(this ITracer tracer, Exception exception, object message)
 		{
-			tracer.Info(MessagePrefix + message);
+			tracer.Info(MessagePrefix + "{0}{1}{2}", message, Environment.NewLine, exception);
 		}
 
 		public static void SystemInfo(this ITracer tracer, Exception exception, string format, params object[] args)
 		{
-			tracer.Info(MessagePrefix + format, args);
+			tracer.Info(MessagePrefix + "{0}{1}{2}", string.Format(format, args), Environment.NewLine, exception);
 		}
 
 		/// <summary>
