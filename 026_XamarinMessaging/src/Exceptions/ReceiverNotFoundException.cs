@@ -35,8 +35,15 @@ namespace Xamarin.Messaging.Exceptions
 		protected ReceiverNotFoundException(SerializationInfo info, StreamingContext context)
 			: base(info, context)
 		{
+			Topic = info.GetString("Topic");
 		}
 
 		public string Topic { get; set; }
+
+		public override void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			base.GetObjectData(info, context);
+			info.AddValue("Topic", Topic);
+		}
 	}
 }
