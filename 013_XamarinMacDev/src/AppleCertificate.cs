@@ -185,7 +185,7 @@ namespace Xamarin.MacDev {
 
 			public override int GetHashCode ()
 			{
-				return certificateType.GetHashCode ();
+				return StringComparer.OrdinalIgnoreCase.GetHashCode (certificateType);
 			}
 
 			public override string ToString ()
