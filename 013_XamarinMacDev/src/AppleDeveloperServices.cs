@@ -627,9 +627,9 @@ namespace Xamarin.MacDev {
 			using (var stream = await response.Content.ReadAsStreamAsync ().ConfigureAwait (false))
 			using (var streamReader = new StreamReader (stream)) {
 				string responseBody = streamReader.ReadToEnd ();
-				// The greedy ".*" captures up to the last quote on the matching line. A failed
-				// match gives an empty group value, which is returned but not cached.
-				var regex = new System.Text.RegularExpressions.Regex ("itcServiceKey = '(.*)'");
+				// The lazy ".*?" captures up to the first closing quote. A failed match gives an
+				// empty group value, which is returned but not cached.
+				var regex = new System.Text.RegularExpressions.Regex ("itcServiceKey = '(.*?)'");
 				var match = regex.Match (responseBody);
 				serviceKey = match.Groups [1].Value;
 

@@ -74,6 +74,8 @@ namespace Xamarin.MacDev {
 				response = await client.GetAsync (uri).ConfigureAwait (false);
 			}
 
+			using (client)
+			using (response)
 			using (var stream = await response.Content.ReadAsStreamAsync ().ConfigureAwait (false)) {
 				ctx.CancelToken.ThrowIfCancellationRequested ();
 
@@ -262,11 +264,13 @@ namespace Xamarin.MacDev {
 			using (var stream = await response.Content.ReadAsStreamAsync ().ConfigureAwait (false)) {
 				using (var reader = new StreamReader (stream)) {
 					var html = reader.ReadToEnd ();
-					// The greedy group stops at the last quote on the line, e.g. "itcServiceKey =
-					// 'abc'; x = 'd'" captures "abc'; x = 'd". Without a match the group is empty,
-					// and that empty text is written to the file and reused.
-					var regex = new Regex ("itcServiceKey = '(.*)'");
+					// The lazy group stops at the first closing quote, e.g. "itcServiceKey =
+					// 'abc'; x = 'd'" captures "abc". Without a match nothing is written to the
+					// file and an exception is thrown.
+					var regex = new Regex ("itcServiceKey = '(.*?)'");
 					var match = regex.Match (html);
+					if (!match.Success)
+						throw new Exception ("Failed to find iTunes Connect service key.");
 					key = match.Groups [1].Value;
 
 					try {
