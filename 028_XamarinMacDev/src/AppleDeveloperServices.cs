@@ -454,9 +454,9 @@ namespace Xamarin.MacDev
 		/// <summary>
 		/// Copies the "csrf" and "csrf_ts" response headers into a dictionary, joining repeated
 		/// values with commas, e.g. values "a" and "b" give "a,b". The result is filed under the
-		/// AppleCertificate key and only when no entry for that key exists yet, so the first
-		/// dictionary reply decides the stored tokens; a reply with neither header stores an empty
-		/// dictionary.
+		/// AppleCertificate key only when no entry, or an empty one, exists for that key, so the
+		/// first dictionary reply with tokens decides the stored tokens; a reply with neither
+		/// header stores an empty dictionary, which a later reply may replace.
 		/// </summary>
 		private static void UpdateCsrfTokens (AppleDeveloperServicesContext ctx, Type appleEntity, HttpResponseMessage response)
 		{
@@ -470,7 +470,7 @@ namespace Xamarin.MacDev
 				entityDict ["csrf_ts"] = String.Join (",", csrftstokens);
 			}
 
-			if (!ctx.CsrfTokens.TryGetValue (typeof (AppleCertificate), out IDictionary<string, string> entityToken)) {
+			if (!ctx.CsrfTokens.TryGetValue (typeof (AppleCertificate), out IDictionary<string, string> entityToken) || entityToken.Count == 0) {
 				ctx.CsrfTokens [typeof (AppleCertificate)] = entityDict;
 			}
 		}
@@ -598,6 +598,7 @@ namespace Xamarin.MacDev
 			if (responseData.ErrorCode != 0) {
 				if (responseData.ErrorCode == 35 || responseData.ErrorCode == 8520)
 					throw new AppleApiException (responseData.ErrorCode, "Identifier '" + identifier + "' has already been used. Please choose another.");
+				throw new AppleApiException (responseData.ErrorCode, responseData.PropertyList?.Get<PString> ("userString")?.Value ?? "Failure creating application group");
 			}
 
 
@@ -705,7 +706,10 @@ namespace Xamarin.MacDev
 
 		private static async Task<AppleMerchant> AddMerchantForTeam (AppleDeveloperServicesContext ctx, AppleTeam team, string platform, string name, string identifier)
 		{
-			Pkcs10CertificationRequest authCertSigningRequest = null;
+			var kpg = (RsaKeyPairGenerator)GeneratorUtilities.GetKeyPairGenerator ("RSA");
+			kpg.Init (new KeyGenerationParameters (new SecureRandom (), 2048));
+			var authKeyPair = kpg.GenerateKeyPair ();
+			Pkcs10CertificationRequest authCertSigningRequest = new Pkcs10CertificationRequest ("SHA256WITHRSA", new X509Name ("CN=Developer: "), authKeyPair.Public, null, authKeyPair.Private);
 
 			var requestData = new PDictionary {
 				{ "teamId", team.TeamId },
@@ -911,8 +915,10 @@ namespace Xamarin.MacDev
 			}
 
 			PObject q;
-			var dataStream = await response.Content.ReadAsStreamAsync ().ConfigureAwait (false);
-			q = PObject.FromStream (dataStream);
+			using (var dataStream = await response.Content.ReadAsStreamAsync ().ConfigureAwait (false))
+				q = PObject.FromStream (dataStream);
+			response.Dispose ();
+			httpclient.Dispose ();
 
 			// Only dictionary replies update the stored csrf tokens and supply a resultCode, which
 			// defaults to 0 when absent.
@@ -966,7 +972,8 @@ namespace Xamarin.MacDev
 
 		/// <summary>
 		/// Posts an empty form, then turns each dictionary in the reply's "teams" array into an
-		/// AppleTeam appended to ctx.Teams; existing entries are kept. A non-dictionary reply
+		/// AppleTeam appended to ctx.Teams unless a team with that id is already there; existing
+		/// entries are kept. A non-dictionary reply
 		/// yields a null PropertyList and only a console line.
 		/// </summary>
 		public static async Task LoadTeams (AppleDeveloperServicesContext ctx)
@@ -983,6 +990,8 @@ namespace Xamarin.MacDev
 				Console.WriteLine ("teams, and team results: {0}      {1}", response ["teams"], teamResults);
 				foreach (PDictionary team in teamResults.Cast<PDictionary> ()) {
 					Console.WriteLine ("ctx teams: {0} ", team);
+					if (ctx.Teams.Any (t => t.TeamId == team.Get<PString> ("teamId")))
+						continue;
 					ctx.Teams.Add (new AppleTeam {
 						TeamId = team.Get<PString> ("teamId"),
 						Status = team.Get<PString> ("status"),
