@@ -137,7 +137,7 @@ namespace Xamarin.MacDev {
 		{
 			// Hashes only the base string, so iOS, tvOS and watchOS share a hash code even though
 			// they compare unequal.
-			return platform.GetHashCode ();
+			return StringComparer.OrdinalIgnoreCase.GetHashCode (platform);
 		}
 
 		public override string ToString ()

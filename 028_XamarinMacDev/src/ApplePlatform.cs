@@ -86,7 +86,7 @@ namespace Xamarin.MacDev
 
 		public override int GetHashCode ()
 		{
-			return platform.GetHashCode ();
+			return StringComparer.OrdinalIgnoreCase.GetHashCode (platform);
 		}
 		
 		public override string ToString ()
