@@ -96,7 +96,7 @@ namespace Xamarin.MacDev
 
 		public override string ToString ()
 		{
-			return string.Format ("[Shoebox: Team={0}, Identifier={1}, Name={2}, Id={3}]", ZTeam != -1 ? Team.Name : "", Identifier, Name, Id);
+			return string.Format ("[Shoebox: Team={0}, Identifier={1}, Name={2}, Id={3}]", ZTeam > 0 ? Team.Name : "", Identifier, Name, Id);
 		}
 
 		public PString ToPString ()
