@@ -72,7 +72,7 @@ namespace Xamarin.MacDev
 
 		public override string ToString ()
 		{
-			return string.Format ("[TeamMember: TeamMemberId={0}, PersonId={1}, Roles={2}]", TeamMemberId, ZPersonId, string.Join (",", Roles));
+			return string.Format ("[TeamMember: TeamMemberId={0}, PersonId={1}, Roles={2}]", TeamMemberId, ZPersonId, string.Join (",", Roles ?? new string [0]));
 		}
 
 		#region Parsing
