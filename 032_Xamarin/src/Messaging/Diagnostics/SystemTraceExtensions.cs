@@ -67,7 +67,7 @@ namespace Xamarin.Messaging.Diagnostics
 		/// <param name="message">Message.</param>
 		public static void SystemError(this ITracer tracer, System.Exception exception, object message)
 		{
-			tracer.Error(MessagePrefix + message);
+			tracer.Error(exception, MessagePrefix + message);
 		}
 
 		/// <summary>
@@ -79,7 +79,7 @@ namespace Xamarin.Messaging.Diagnostics
 		/// <param name="args">Arguments.</param>
 		public static void SystemError(this ITracer tracer, System.Exception exception, string format, params object[] args)
 		{
-			tracer.Error(MessagePrefix + format, args);
+			tracer.Error(exception, MessagePrefix + format, args);
 		}
 
 		/// <summary>
