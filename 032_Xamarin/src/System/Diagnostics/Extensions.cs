@@ -67,8 +67,10 @@ namespace System.Diagnostics
 		/// <returns>The specified process's parent process.</returns>
 		public static Process GetParentProcess(int processId)
 		{
-			Process process = Process.GetProcessById(processId);
-			return GetParentProcess(process);
+			using (Process process = Process.GetProcessById(processId))
+			{
+				return GetParentProcess(process);
+			}
 		}
 
 		/// <summary>
@@ -186,14 +188,13 @@ namespace System.Diagnostics
 
 		private static IDisposable ObserveProcess(Process process, IObserver<string> observer, Func<string, bool> failureCondition = null)
 		{
-			// Messages are handled on a new thread. Because the handler is async, awaiting the
-			// exit delay returns control, so lines that are still queued keep reaching the
-			// observer during that second.
+			// Messages are handled on a new thread. The exit marker is delayed by a second, so
+			// lines that arrive during that second still reach the observer before it completes.
 			return Observable.Merge(ObserveStdout(process),
 					ObserveStderr(process),
-					ObserveProcess(process))
+					ObserveProcess(process).Delay(TimeSpan.FromMilliseconds(1000)))
 				.ObserveOn(Reactive.Concurrency.NewThreadScheduler.Default)
-				.Subscribe(async message =>
+				.Subscribe(message =>
 				{
 					if (string.IsNullOrWhiteSpace(message))
 					{
@@ -220,7 +221,6 @@ namespace System.Diagnostics
 					}
 					else if (message == "#process exited#")
 					{
-						await Task.Delay(1000).ConfigureAwait(false);
 						observer.OnCompleted();
 					}
 					else
@@ -236,14 +236,14 @@ namespace System.Diagnostics
 		private static IObservable<string> ObserveStdout(Process process)
 		{
 			// A Subject that nobody feeds stands in when output isn't redirected, so the merge
-			// still has a source that never emits. TakeWhile checks IsRunning as each line
-			// arrives, and a line that arrives after exit ends the stream unforwarded.
+			// still has a source that never emits. TakeWhile ends the stream once the reader
+			// reaches the end of the output, so lines buffered before exit are still forwarded.
 			return process.StartInfo.UseShellExecute ||
 				!process.StartInfo.RedirectStandardOutput ?
 				new Reactive.Subjects.Subject<string>() :
 				Observable
 					.Repeat(Observable.FromAsync(() => process.StandardOutput.ReadLineAsync()))
-					.TakeWhile(_ => IsRunning(process));
+					.TakeWhile(line => line != null);
 		}
 
 		private static IObservable<string> ObserveStderr(Process process)

@@ -57,9 +57,11 @@ namespace System.Diagnostics
 		/// <param name="processId"></param>
 		public static Process GetParentProcess(int processId)
 		{
-			var parent = Process.GetProcessById(processId);
 			// Resolves the id to a Process and then delegates to the handle-based lookup.
-			return parent.GetParentProcess();
+			using (var process = Process.GetProcessById(processId))
+			{
+				return process.GetParentProcess();
+			}
 		}
 
 		public static IObservable<string> RunAsync(this Process process, ProcessStartInfo startInfo, Func<string, bool> failureCondition = null)
