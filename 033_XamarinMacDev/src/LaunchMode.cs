@@ -11,7 +11,7 @@ namespace Xamarin.MacDev
         Default = 1,
 
         WatchOS1 = 1 << 1,
-        WatchOS2 = 3,
+        WatchOS2 = 1 << 2,
 
         WatchDefault = 0,
         WatchGlance = 1 << 5,
