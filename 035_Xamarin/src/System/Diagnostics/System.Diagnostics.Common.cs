@@ -159,9 +159,9 @@ namespace System.Diagnostics
 			// The three sources are merged and observed on a new thread, so the handler below runs
 			// off the reading threads.
 			return Observable
-				.Merge(process.ObserveStdout(), process.ObserveStderr(), process.ObserveProcess())
+				.Merge(process.ObserveStdout(), process.ObserveStderr(), process.ObserveProcess().Delay(TimeSpan.FromSeconds(1)))
 				.ObserveOn(NewThreadScheduler.Default)
-				.Subscribe(async (message) =>
+				.Subscribe((message) =>
 				{
 					// Blank lines are dropped, including the null that ReadLineAsync returns at
 					// end of stream.
@@ -191,10 +191,8 @@ namespace System.Diagnostics
 					}
 					else if (message == "#process exited#")
 					{
-						// Delays the process completion so that every other message can be processed first.
-						await Task.Delay(1000).ConfigureAwait(false);
-						// Subscribe takes this async lambda as a fire-and-forget action, so later
-						// messages keep flowing during the one-second wait before completion.
+						// The exit marker is delayed at its source, so every other message reaches
+						// this serialized handler first and completion comes last.
 						observer.OnCompleted();
 					}
 					else
@@ -219,10 +217,10 @@ namespace System.Diagnostics
 			}
 
 			// Repeat re-subscribes to FromAsync, reading one line per pass, and TakeWhile stops
-			// the loop once the process is no longer found.
+			// the loop at end of stream, when ReadLineAsync returns null.
 			return Observable
 					.Repeat(Observable.FromAsync(() => process.StandardOutput.ReadLineAsync()))
-					.TakeWhile(_ => process.IsRunning());
+					.TakeWhile(line => line != null);
 		}
 
 		static IObservable<string> ObserveStderr(this Process process)
