@@ -193,7 +193,7 @@ namespace System
             ExceptionDispatchInfo errorInfo = null;
             // Each delegate is invoked on its own, so one failing subscriber doesn't keep later
             // subscribers from running.
-            foreach (EventHandler subscriber in handler.GetInvocationList()) 
+            foreach (EventHandler subscriber in handler?.GetInvocationList() ?? new Delegate[0]) 
             {
 				try
 				{
@@ -220,7 +220,7 @@ namespace System
 		{
 			ExceptionDispatchInfo errorInfo = null;
 			// Same flow as the non-generic overload, for handlers with typed event arguments.
-			foreach (EventHandler<T> subscriber in handler.GetInvocationList()) 
+			foreach (EventHandler<T> subscriber in handler?.GetInvocationList() ?? new Delegate[0]) 
             {
 				try
 				{
