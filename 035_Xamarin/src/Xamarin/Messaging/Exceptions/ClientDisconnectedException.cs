@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 
 namespace Xamarin.Messaging.Exceptions
 {
+    [Serializable]
     public class ClientDisconnectedException : MessagingException
     {
         public ClientDisconnectedException()
