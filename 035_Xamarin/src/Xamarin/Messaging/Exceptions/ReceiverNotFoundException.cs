@@ -35,6 +35,13 @@ namespace Xamarin.Messaging.Exceptions
         protected ReceiverNotFoundException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            Topic = info.GetString("Topic");
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("Topic", Topic);
         }
 
         /// <summary>
