@@ -13,7 +13,7 @@ using System.Windows.Data;
 namespace JalteDor.Windows.Utilities {
 	public class ChartsSource : IMultiValueConverter {
 		public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture) {
-			if (values[0] == DependencyProperty.UnsetValue || values[1] == DependencyProperty.UnsetValue || values[2] == DependencyProperty.UnsetValue)
+			if (values[0] == DependencyProperty.UnsetValue || values[1] == DependencyProperty.UnsetValue || values[2] == DependencyProperty.UnsetValue || values[3] == DependencyProperty.UnsetValue)
 				return null;
 			var charts = values[0] as IEnumerable<JalteDor.Windows.Controls.Chart.Chart>;
 			// The span is the end minus the start; for example, a start of 1000 and an end of 4000
