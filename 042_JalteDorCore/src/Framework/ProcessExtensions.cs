@@ -2,6 +2,7 @@
  * Turns a process's Exited event into a task that completes with the exit code, or is canceled if
  * the supplied token fires first.
  */
+using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,11 +16,14 @@ namespace JalteDor.Core.Framework
             var tcs = new TaskCompletionSource<int>();
             // Exited is only raised when this is enabled.
             process.EnableRaisingEvents = true;
-            process.Exited += (sender, args) => tcs.TrySetResult(process.ExitCode);
+            EventHandler handler = (sender, args) => tcs.TrySetResult(process.ExitCode);
+            process.Exited += handler;
+            CancellationTokenRegistration registration = default(CancellationTokenRegistration);
             if(cancellationToken != default(CancellationToken))
             {
-                cancellationToken.Register(() => { if(!tcs.Task.IsCompleted) tcs.SetCanceled(); });
+                registration = cancellationToken.Register(() => tcs.TrySetCanceled());
             }
+            tcs.Task.ContinueWith(t => { process.Exited -= handler; registration.Dispose(); }, TaskScheduler.Default);
 
             return tcs.Task;
         }
