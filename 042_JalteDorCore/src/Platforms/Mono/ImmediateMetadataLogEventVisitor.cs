@@ -28,10 +28,11 @@ namespace JalteDor.Core.Platforms.Mono
 
 		public override void VisitBefore(LogEvent ev)
 		{
-			Metadata.CurrentTime = Metadata.StartTime = (ulong)ev.Timestamp;
+			Metadata.CurrentTime = (ulong)ev.Timestamp;
 
 			// The flag makes the version log and ReadingStarted happen only on the first event.
 			if (!readingStarted) {
+				Metadata.StartTime = Metadata.CurrentTime;
 				LoggingService.LogInfo (this, $"reading MLPD with version {ev.Buffer.StreamHeader.FormatVersion}");
 				readingStarted = true;
 				ReadingStarted?.Invoke(this);
