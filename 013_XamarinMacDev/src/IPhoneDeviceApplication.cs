@@ -72,24 +72,23 @@ namespace Xamarin.MacDev
 					// pngData key.
 					DTDeviceKit.DTDKServiceConnectionReceiveMessage (value.Handle, ref ptr, IntPtr.Zero, IntPtr.Zero);
 					try {
-										
-					using (var nsd = Runtime.GetNSObject<NSDictionary> (ptr)) {
-						using (var data = (NSData)nsd [new NSString ("pngData")]) {
-							using (var reader = new BinaryReader (data.AsStream ())) {
-								// The buffer is sized to the full NSData length and filled from
-								// its stream before being cached.
-								var size = new byte [(ulong) data.Length];
-								reader.Read (size,0, size.Length);
-								
-								png_icon = size;
-							}						
-						}
-					}			
-					
+						using (var nsd = Runtime.GetNSObject<NSDictionary> (ptr)) {
+							using (var data = (NSData)nsd [new NSString ("pngData")]) {
+								using (var reader = new BinaryReader (data.AsStream ())) {
+									// The buffer is sized to the full NSData length and filled from
+									// its stream before being cached.
+									var size = new byte [(ulong) data.Length];
+									reader.Read (size,0, size.Length);
+
+									png_icon = size;
+								}						
+							}
+						}			
+
 					} finally {
-					// The service connection is invalidated after every fetch; a later read uses
-					// the cached bytes instead.
-					MobileDevice.AMDServiceConnectionInvalidate (value.Handle);
+						// The service connection is invalidated after every fetch; a later read uses
+						// the cached bytes instead.
+						MobileDevice.AMDServiceConnectionInvalidate (value.Handle);
 					}
 				}
 				return png_icon;

@@ -678,43 +678,43 @@ namespace Xamarin.MacDev {
 			var stopped = new ManualResetEvent (false);
 			Exception failure = null;
 			InvokeOnRunLoop (async delegate {
-			try {
-				await DisableSimulatorWatchdogsAsync ((SimDevice) cfg.Device);
+				try {
+					await DisableSimulatorWatchdogsAsync ((SimDevice) cfg.Device);
 
-				await IPhoneSimulatorApplication.LaunchAsync ((SimDevice) cfg.Device);
+					await IPhoneSimulatorApplication.LaunchAsync ((SimDevice) cfg.Device);
 
-				await IPhoneSimulatorApplication.SelectDeviceAsync ((SimDevice) cfg.Device);
+					await IPhoneSimulatorApplication.SelectDeviceAsync ((SimDevice) cfg.Device);
 
-				if (cfg.AppBundle != null) {
-					InstallApplicationInSimulator ((SimDevice) cfg.Device, cfg.AppBundle.BundlePath);
-				}
+					if (cfg.AppBundle != null) {
+						InstallApplicationInSimulator ((SimDevice) cfg.Device, cfg.AppBundle.BundlePath);
+					}
 
-				await IPhoneSimulatorApplication.LaunchAssetsProviderAsync ((SimDevice) cfg.Device, cfg.AssetsPath);
+					await IPhoneSimulatorApplication.LaunchAssetsProviderAsync ((SimDevice) cfg.Device, cfg.AssetsPath);
 
-				MacServices.PrepareAppLaunch (cfg.Environment);
+					MacServices.PrepareAppLaunch (cfg.Environment);
 
-				var pid = LaunchApplicationInSimulatorInternal (cfg);
-				// A non-positive pid means every attempt failed. The event is still set so the
-				// wait below ends, and neither OnLaunched nor OnExited is raised.
-				if (pid <= 0) {
+					var pid = LaunchApplicationInSimulatorInternal (cfg);
+					// A non-positive pid means every attempt failed. The event is still set so the
+					// wait below ends, and neither OnLaunched nor OnExited is raised.
+					if (pid <= 0) {
+						stopped.Set ();
+						return;
+					}
+
+					cfg.OnLaunched (null, cfg.BundleIdentifier ?? cfg.AppBundle.BundleIdentifier, pid);
+
+					// Polls once per second, so OnExited follows the real exit by up to about a
+					// second.
+					await PollForTerminationAsync (pid, TimeSpan.FromSeconds (1));
+					LoggingService.LogInfo ("Simulated process has exited.");
+					cfg.OnExited (null);
+
 					stopped.Set ();
-					return;
+				} catch (Exception e) {
+					failure = e;
+				} finally {
+					stopped.Set ();
 				}
-
-				cfg.OnLaunched (null, cfg.BundleIdentifier ?? cfg.AppBundle.BundleIdentifier, pid);
-
-				// Polls once per second, so OnExited follows the real exit by up to about a
-				// second.
-				await PollForTerminationAsync (pid, TimeSpan.FromSeconds (1));
-				LoggingService.LogInfo ("Simulated process has exited.");
-				cfg.OnExited (null);
-
-				stopped.Set ();
-			} catch (Exception e) {
-				failure = e;
-			} finally {
-				stopped.Set ();
-			}
 			});
 
 			while (!stopped.WaitOne (0)) {
