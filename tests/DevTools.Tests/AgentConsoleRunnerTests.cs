@@ -15,6 +15,11 @@ namespace DevTools.Tests
             Assert.True(agent.DeveloperMode);
 
             Assert.ThrowsAny<Exception>(() => new AgentConsoleRunner(new ConsoleAgent(), new[] { "-port=abc" }));
+
+            // A culture name the framework rejects leaves the culture as it was.
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            new AgentConsoleRunner(new ConsoleAgent(), new[] { "-culture=not a culture!" });
+            Assert.Equal(culture, System.Globalization.CultureInfo.CurrentCulture);
         }
     }
 }
