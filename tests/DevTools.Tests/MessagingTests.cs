@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using DevTools;
 using Xamarin.Messaging;
 using Xamarin.Messaging.Client;
+using Xamarin.Messaging.Client.Serialization;
 using Xamarin.Messaging.Exceptions;
 using Xunit;
 
@@ -140,6 +141,21 @@ namespace DevTools.Tests
             await Assert.ThrowsAnyAsync<Exception>(() =>
                 client.PostAsync<GetAgentVersionMessage, AgentVersionResult>(new GetAgentVersionMessage { ClientId = "nobody" }, timeoutSecs: 1));
             await connection.DisconnectAsync();
+        }
+    }
+
+    public class ExceptionSerializerTests
+    {
+        [Fact]
+        public void Exceptions_and_their_data_come_through_and_other_types_are_refused()
+        {
+            var serializer = new ExceptionSerializer();
+            var inner = new InvalidOperationException("inner") { Data = { ["run"] = "r1" } };
+            var back = serializer.Deserialize<Exception>(serializer.Serialize(new AggregateException("outer", inner)));
+            Assert.Equal("r1", Assert.IsType<InvalidOperationException>(back.InnerException).Data["run"]);
+
+            var payload = serializer.Serialize(new InvalidOperationException("x") { Data = { ["version"] = new Version(1, 2) } });
+            Assert.Throws<System.Runtime.Serialization.SerializationException>(() => serializer.Deserialize<Exception>(payload));
         }
     }
 }

@@ -10,6 +10,8 @@ namespace Xamarin.Messaging.Client.Serialization
     /// </summary>
 	public class ExceptionBinder : SerializationBinder
 	{
+		static readonly Type exceptionDataType = new Exception().Data.GetType();
+
         /// <inheritdoc/>
 		public override Type BindToType(string assemblyName, string typeName)
 		{
@@ -20,7 +22,8 @@ namespace Xamarin.Messaging.Client.Serialization
 					var assembly = Assembly.Load(assemblyName);
 					var type = assembly.GetType(typeName, true);
 
-					return type;
+					if (typeof(Exception).IsAssignableFrom(type.IsArray ? type.GetElementType() : type))
+						return type;
 				}
 				catch (Exception)
 				{
@@ -28,7 +31,11 @@ namespace Xamarin.Messaging.Client.Serialization
 				}
 			}
 
-			return null;
+			// Beside exceptions, a payload holds only the exceptions' data dictionaries and their nodes.
+			if (typeName.StartsWith(exceptionDataType.FullName, StringComparison.Ordinal))
+				return exceptionDataType.Assembly.GetType(typeName, true);
+
+			throw new SerializationException(string.Format("Type '{0}' is not expected in an exception payload.", typeName));
 		}
 	}
 }
