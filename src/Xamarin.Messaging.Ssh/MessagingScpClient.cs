@@ -206,8 +206,8 @@ namespace Xamarin.Messaging.Ssh
 
         /// <summary>
         /// A first SshException is logged and the action runs once more with retry off,
-        /// reconnecting first if the connection dropped. An SshException on that second run is
-        /// caught and not rethrown, so the caller returns normally. Other exceptions propagate.
+        /// reconnecting first if the connection dropped. An SshException on that second run
+        /// propagates to the caller, as do other exceptions.
         /// </summary>
         private void Execute(Action action, bool retry = true)
         {
@@ -228,6 +228,10 @@ namespace Xamarin.Messaging.Ssh
                 {
                     tracer.Warn(ex, Resources.MessagingScpClient_Error);
                     Execute(action, false);
+                }
+                else
+                {
+                    throw;
                 }
             }
         }

@@ -125,5 +125,15 @@ namespace DevTools.Tests
             Assert.False(await commands.CheckBrokerInstalledAsync("0.0.1"));
             await service.DisconnectAsync();
         }
+
+        [Fact]
+        public async Task DownloadOfAMissingFileFails()
+        {
+            var service = new MessagingService();
+            Assert.True((await host.ConnectAsync(service, host.Settings["password"], new ConnectionSettings { ConnectSshOnly = true })).IsConnected);
+
+            Assert.ThrowsAny<Renci.SshNet.Common.SshException>(() => service.Ssh.Scp.Download("/nonexistent/file", new MemoryStream()));
+            await service.DisconnectAsync();
+        }
     }
 }

@@ -285,6 +285,10 @@ namespace Xamarin.Messaging.Ssh
                     tracer.Warn(e, Properties.Resources.MessagingScpClient_Error);
                     Execute(action, false);
                 }
+                else
+                {
+                    throw;
+                }
             }
         }
     }
