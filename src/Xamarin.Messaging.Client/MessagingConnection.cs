@@ -238,12 +238,12 @@ namespace Xamarin.Messaging.Client
             {
                 case DisconnectedReason.SelfDisconnected:
                 {
-                    this.Disconnected?.Invoke(this, new ClientDisconnectedEventArgs(ClientDisconnectedReason.RemoteDisconnected, e.Message));
+                    this.Disconnected?.Invoke(this, new ClientDisconnectedEventArgs(ClientDisconnectedReason.Closed, e.Message));
                     break;
                 }
                 case DisconnectedReason.RemoteDisconnected:
                 {
-                    this.Disconnected?.Invoke(this, new ClientDisconnectedEventArgs(ClientDisconnectedReason.Closed, e.Message));
+                    this.Disconnected?.Invoke(this, new ClientDisconnectedEventArgs(ClientDisconnectedReason.RemoteDisconnected, e.Message));
                     break;
                 }
                 case DisconnectedReason.Error:

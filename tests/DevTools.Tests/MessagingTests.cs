@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
@@ -54,8 +55,11 @@ namespace DevTools.Tests
             var client = await connection.ConnectAsync();
             Assert.True(client.IsConnected);
             await Assert.ThrowsAsync<MessagingException>(() => connection.ConnectAsync());
+            var reasons = new List<ClientDisconnectedReason>();
+            connection.Disconnected += (sender, e) => reasons.Add(e.Reason);
             await connection.DisconnectAsync();
             Assert.False(connection.IsConnected);
+            Assert.Equal(new[] { ClientDisconnectedReason.Closed }, reasons);
         }
 
         [Fact]
