@@ -102,9 +102,9 @@ namespace Xamarin.Messaging.Ssh
         /// may fail, so it is up to the caller to disable error logging for the command.</param>
         public Task<SshCommand> ExecuteBashCommandAsync(string commandText, bool logError = true)
         {
-            // The text goes between single quotes as is, so bash receives it as the single -c
-            // argument.
-            return ExecuteCommandAsync("/bin/bash -c '" + commandText + "'", logError);
+            // The text goes between single quotes, each of its single quotes as '\'' (close,
+            // escaped quote, reopen), so bash receives it as the single -c argument.
+            return ExecuteCommandAsync("/bin/bash -c '" + commandText.Replace("'", "'\\''") + "'", logError);
         }
 
         /// <summary>
