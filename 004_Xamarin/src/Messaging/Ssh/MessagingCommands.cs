@@ -203,7 +203,7 @@ namespace Xamarin.Messaging.Ssh
                 
                 // An install that already matches is reported as success without uploading
                 // anything.
-                bool isVerified = await this.VerifyDirectoryInstallationAsync(localPath, serverInstallPath, version).ConfigureAwait(false);
+                bool isVerified = await this.VerifyDirectoryInstallationAsync(localPath, serverInstallPath, version, recursively).ConfigureAwait(false);
                 if (isVerified)
                 {
                     return true;
@@ -217,7 +217,7 @@ namespace Xamarin.Messaging.Ssh
                 // has already decided the result.
                 if (result && checkIntegrityAfterInstall)
                 {
-                    result = await this.VerifyDirectoryInstallationAsync(localPath, serverInstallPath, version).ConfigureAwait(false);
+                    result = await this.VerifyDirectoryInstallationAsync(localPath, serverInstallPath, version, recursively).ConfigureAwait(false);
                 }
 
                 this.TraceUploadStatus(result, localPath, serverInstallPath);
@@ -322,10 +322,13 @@ namespace Xamarin.Messaging.Ssh
         /// <param name="version">
         /// The zip file version
         /// </param>
+        /// <param name="recursively">
+        /// Whether the files of subdirectories are checked too.
+        /// </param>
         /// <returns>
         /// true if verified succeeded, false otherwise
         /// </returns>
-        protected async Task<bool> VerifyDirectoryInstallationAsync(string localPath, string serverInstallPath, string version)
+        protected async Task<bool> VerifyDirectoryInstallationAsync(string localPath, string serverInstallPath, string version, bool recursively = true)
         {
             // Mirrors the zip verification, but hashes the local folder directly instead of an
             // extracted archive.
@@ -348,7 +351,7 @@ namespace Xamarin.Messaging.Ssh
 
                 // The digests may come from the cache file, or be freshly computed and written to
                 // it.
-                var local = this.GetLocalDirectoryChecksum(localPath, version);
+                var local = this.GetLocalDirectoryChecksum(localPath, version, recursively);
                 if (local == null || !local.Any())
                 {
                     tracer.Warn(PathResources.MessagingCommands_LocalChecksum_CantVerify, localPath);
@@ -646,7 +649,7 @@ namespace Xamarin.Messaging.Ssh
             return results;
         }
 
-        private IEnumerable<string> GetLocalDirectoryChecksum(string path, string version)
+        private IEnumerable<string> GetLocalDirectoryChecksum(string path, string version, bool recursively)
         {
             var name = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             var checksumFile = this.GetLocalChecksumFileName(name, version);
@@ -668,7 +671,7 @@ namespace Xamarin.Messaging.Ssh
             using (var md5 = MD5.Create())
             {
                 string[] files =
-                    Directory.GetFiles(path, "*", SearchOption.AllDirectories)
+                    Directory.GetFiles(path, "*", recursively ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
                         .Where(f => Path.GetExtension(f) != ".config")
                         .OrderBy(f => f)
                         .ToArray();
