@@ -755,7 +755,8 @@ namespace Xamarin.MacDev
 				{ "merchantIds", string.Join (",", merchants.Select (t => t.MerchantId.ToString ()).ToArray ()) }
 			};
 
-			var responseData = await ExecutePlistRequest (ctx, AppleApp.AssignApplicationGroupsUri, requestData).ConfigureAwait (false);
+			var uri = new Uri (string.Format (AppleWebRequestPlatformActionUriFormat, AppleProtocolVersion, app.Platform, "addOMCsForAppId", AppleClientId));
+			var responseData = await ExecutePlistRequest (ctx, uri, requestData).ConfigureAwait (false);
 		}
 
 		public static async Task AddMerchantsForAppIdAsync (AppleDeveloperServicesContext ctx, AppleApp app, IEnumerable<AppleMerchant> merchants)
